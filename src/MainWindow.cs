@@ -682,11 +682,11 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             var earlierAnalysis = _telemetryAnalysisService.Analyze(
                 earlierRecording,
                 BuildTuningIntent(),
-                compareWithPrevious: true);
+                applyWarmupFilter: true);
             var latestAnalysis = _telemetryAnalysisService.Analyze(
                 BuildSelectedLapRecording(),
                 BuildTuningIntent(),
-                compareWithPrevious: true);
+                applyWarmupFilter: true);
 
             ApplyAnalysis(latestPath, latestAnalysis);
             var comparisonCard = BuildTelemetryComparisonCard(
@@ -873,7 +873,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             var analysis = _telemetryAnalysisService.Analyze(
                 BuildSelectedLapRecording(),
                 BuildTuningIntent(),
-                compareWithPrevious: SelectedLapSelection?.IsAllLaps != false);
+                applyWarmupFilter: SelectedLapSelection?.IsAllLaps != false);
 
             ApplyAnalysis(path, analysis);
         }
@@ -1519,7 +1519,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         var analysis = _telemetryAnalysisService.Analyze(
             BuildSelectedLapRecording(),
             BuildTuningIntent(),
-            compareWithPrevious: SelectedLapSelection?.IsAllLaps != false);
+            applyWarmupFilter: SelectedLapSelection?.IsAllLaps != false);
         ApplyAnalysis(_loadedRecordingPath, analysis);
     }
 

@@ -124,17 +124,20 @@ public sealed partial class TelemetryAnalysisService
         public double LapPercent { get; init; } = LapPercent;
     }
 
-    private readonly partial record struct WarmTelemetrySelection(
+    private readonly partial struct WarmTelemetrySelection(
         bool HasWarmupFilterData,
         RecordingData WarmRecording,
         int IgnoredColdSampleCount)
     {
-        /// <summary>
-        /// IgnoredColdSampleCount has no explicit declaration here, so it keeps the property the
-        /// compiler generates.
-        /// </summary>
-        public bool HasWarmupFilterData { get; init; } = HasWarmupFilterData;
+        private readonly bool uk = HasWarmupFilterData;
+        private readonly RecordingData ul = WarmRecording;
+        private readonly int um = IgnoredColdSampleCount;
 
-        public RecordingData WarmRecording { get; init; } = WarmRecording;
+        /// <summary>
+        /// IgnoredColdSampleCount is declared beside the equality members over the same fields.
+        /// </summary>
+        public bool HasWarmupFilterData { get => uk; init => uk = value; }
+
+        public RecordingData WarmRecording { get => ul; init => ul = value; }
     }
 }

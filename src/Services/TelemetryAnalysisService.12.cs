@@ -207,9 +207,9 @@ public sealed partial class TelemetryAnalysisService
                 RearBottomingSuspected |= suspensionContext.RearBottomingSuspected;
             }
 
-            // An Unknown elevation never overwrites a known one, and the most recent known context
+            // An unknown (None) elevation never overwrites a known one, and the most recent known context
             // wins.
-            if (elevationContext.Kind != TrackElevationContextKind.Unknown)
+            if (elevationContext.Kind != TrackElevationKind.None)
             {
                 TrackElevation = elevationContext;
             }
@@ -322,5 +322,13 @@ public sealed partial class TelemetryAnalysisService
         }
 
         public override bool Equals(object? obj) => obj is MapCanvasPoint other && Equals(other);
+
+        public bool Equals(MapCanvasPoint other)
+        {
+            return EqualityComparer<double>.Default.Equals(X, other.X) &&
+                   EqualityComparer<double>.Default.Equals(Y, other.Y) &&
+                   EqualityComparer<double>.Default.Equals(LapPercent, other.LapPercent) &&
+                   EqualityComparer<ulong>.Default.Equals(ElapsedMicros, other.ElapsedMicros);
+        }
     }
 }

@@ -665,7 +665,7 @@ public sealed partial class TelemetryAnalysisService
         if (intent.Setup.RearArb is { } rearArb)
         {
             return BuildStartPoint(
-                BuildArbStepAdvice(intent.Setup, rearFocused: true, firmer: false) ?? $"Zet rear ARB van {rearArb} naar {Math.Max(1, rearArb - 1)}",
+                BuildArbStepAdvice(intent.Setup, rearFocused: true, stiffer: false) ?? $"Zet rear ARB van {rearArb} naar {Math.Max(1, rearArb - 1)}",
                 "Dominante correcties zitten op corner exit. Een zachtere rear ARB geeft meer mechanische rear grip bij throttle pickup.",
                 "Test of de auto rustiger uit de bocht komt. Als rotatie mid-corner te traag wordt, draai deze stap terug en pak diff preload/power locking aan.");
         }

@@ -97,7 +97,7 @@ public sealed partial class TelemetryAnalysisService
 
             // The names look swapped, but the results are passed to the builder in the same
             // positions. The power-on shift result decides GearShift, and the throttle-build
-            // result decides ThrottlePickup.
+            // result decides Accelerating.
             var recentPowerOnShift = FindPowerOnGearShiftNear(samples, index, recording.Header.SampleRateHz);
             var recentGearShift = FindThrottleBuildNear(samples, index, recording.Header.SampleRateHz);
             // Phase priority is suspension impact, then power-on shift, then throttle build, then
@@ -108,7 +108,7 @@ public sealed partial class TelemetryAnalysisService
                 : recentPowerOnShift.HasValue
                     ? TelemetryPhase.GearShift
                     : recentGearShift.HasValue
-                        ? TelemetryPhase.ThrottlePickup
+                        ? TelemetryPhase.Accelerating
                         : ResolvePhase(previous, sample, deltaSeconds, recording.Header, latestThrottlePickupMicros, latestGearShiftMicros);
             // The suspension context is only computed for suspension-impact samples; other phases
             // get an empty context so the builder receives a value every time.
@@ -167,7 +167,7 @@ public sealed partial class TelemetryAnalysisService
             };
         }
 
-        // One row per phase except Unknown. BuildAdvice expects the labels from GetPhaseLabel to
+        // One row per phase except Unknown. BuildAdvice expects the labels from PhaseLabel to
         // include "Remmen", "Coast / neutraal", "Accelereren" and "Curb / suspension".
         return Enum.GetValues<TelemetryPhase>().Where(phase => phase != TelemetryPhase.Unknown)
             .Select(phase =>
@@ -175,19 +175,19 @@ public sealed partial class TelemetryAnalysisService
                 var phaseEvents = events.Where(item => item.Phase == phase).ToList();
                 return new PhaseBreakdown
                 {
-                    Label = GetPhaseLabel(phase),
+                    Label = PhaseLabel(phase),
                     Count = phaseEvents.Count,
                     Share = events.Count == 0 ? 0 : phaseEvents.Count / (double)events.Count,
                     AverageSeverity = phaseEvents.Count == 0 ? 0 : phaseEvents.Average(item => item.PeakSeverity),
                     Guidance = phaseEvents.Count switch
                     {
-                        0 => $"Geen duidelijk patroon in {GetPhaseLabel(phase).ToLowerInvariant()}.",
-                        >= 3 => $"{GetPhaseLabel(phase)} geeft meerdere grote oversturingsmomenten. Dat wijst naar onbalans in die fase.",
-                        _ => $"Er is wel een trend zichtbaar in {GetPhaseLabel(phase).ToLowerInvariant()}, maar nog niet overtuigend genoeg voor alleen dit type fix."
+                        0 => $"Geen duidelijk patroon in {PhaseLabel(phase).ToLowerInvariant()}.",
+                        >= 3 => $"{PhaseLabel(phase)} geeft meerdere grote oversturingsmomenten. Dat wijst naar onbalans in die fase.",
+                        _ => $"Er is wel een trend zichtbaar in {PhaseLabel(phase).ToLowerInvariant()}, maar nog niet overtuigend genoeg voor alleen dit type fix."
                     },
                     MapHint = phaseEvents.Count == 0
-                        ? $"Geen {GetPhaseLabel(phase).ToLowerInvariant()}-punten op de trackmap."
-                        : $"{phaseEvents.Count} {(phaseEvents.Count == 1 ? "correctiemoment" : "correctiemomenten")} in {GetPhaseLabel(phase).ToLowerInvariant()}."
+                        ? $"Geen {PhaseLabel(phase).ToLowerInvariant()}-punten op de trackmap."
+                        : $"{phaseEvents.Count} {(phaseEvents.Count == 1 ? "correctiemoment" : "correctiemomenten")} in {PhaseLabel(phase).ToLowerInvariant()}."
                 };
             }).ToList();
     }
@@ -341,7 +341,7 @@ public sealed partial class TelemetryAnalysisService
         // holds both damper values and usable shock data.
         if (usesSuspensionAdvice && suspensionPhase.Count < 2 && intent.Setup.HasDamperValues && HasUsableShockData(recording))
         {
-            var damperStepAdvice = BuildDamperStepAdvice(intent.Setup, increaseCompression: true);
+            var damperStepAdvice = BuildDamperStepAdvice(intent.Setup, rearFocused: true);
             cards.Add(new AdviceCard
             {
                 Priority = "Middel",

@@ -516,13 +516,13 @@ public sealed partial class TelemetryAnalysisService
 
         var approachSlope = (center.AltitudeMeters - pre.AltitudeMeters) / distancePre;
         var exitSlope = (post.AltitudeMeters - center.AltitudeMeters) / distancePost;
-        // Downhill means the approach falls at least 3.5% (3.5 m per 100 m) and the exit is
-        // roughly level or rising. Uphill is the mirror case, with a rising approach and an exit
+        // Compression means the approach falls at least 3.5% (3.5 m per 100 m) and the exit is
+        // roughly level or rising. Crest is the mirror case, with a rising approach and an exit
         // no steeper than 1%.
         var kind = approachSlope <= -0.035 && exitSlope >= -0.010
-            ? TrackElevationKind.Downhill
+            ? TrackElevationKind.Compression
             : approachSlope >= 0.035 && exitSlope <= 0.010
-                ? TrackElevationKind.Uphill
+                ? TrackElevationKind.Crest
                 : TrackElevationKind.None;
         if (kind == TrackElevationKind.None)
         {

@@ -130,7 +130,7 @@ public sealed partial class TelemetryAnalysisService
 
         if (setup.FrontArb is { } frontArb)
         {
-            return (BuildArbStepAdvice(setup, movingSofter: false, increaseUndersteer: false) ?? $"Zet front ARB van {frontArb} naar {Math.Max(1, frontArb - 1)}")
+            return (BuildArbStepAdvice(setup, rearFocused: false, stiffer: false) ?? $"Zet front ARB van {frontArb} naar {Math.Max(1, frontArb - 1)}")
                 + " voor meer mechanische front bite; alleen houden als de snelle bocht beter wordt zonder exit-overstuur.";
         }
 
@@ -191,11 +191,11 @@ public sealed partial class TelemetryAnalysisService
 
         if (setup.FrontArb is { } frontArb)
         {
-            return (BuildArbStepAdvice(setup, movingSofter: false, increaseUndersteer: false) ?? $"Zet front ARB van {frontArb} naar {Math.Max(1, frontArb - 1)}")
+            return (BuildArbStepAdvice(setup, rearFocused: false, stiffer: false) ?? $"Zet front ARB van {frontArb} naar {Math.Max(1, frontArb - 1)}")
                 + " voor meer mechanische front bite bij insturen";
         }
 
-        var reboundStep = BuildReboundControlStepAdvice(setup, increaseSupportOrControl: false);
+        var reboundStep = BuildReboundControlStepAdvice(setup, rearFocused: false);
         if (!string.IsNullOrWhiteSpace(reboundStep))
         {
             return $"{reboundStep} voor meer platformcontrole bij de eerste stuurinput";
@@ -206,13 +206,13 @@ public sealed partial class TelemetryAnalysisService
 
     private static string BuildCurbComplianceStep(SetupSnapshot setup)
     {
-        var bumpStep = BuildCurbDamperStepAdvice(setup, preferBump: true);
+        var bumpStep = BuildCurbDamperStepAdvice(setup, rearFocused: true);
         if (!string.IsNullOrWhiteSpace(bumpStep))
         {
             return bumpStep;
         }
 
-        var reboundStep = BuildCurbDamperStepAdvice(setup, preferBump: false);
+        var reboundStep = BuildCurbDamperStepAdvice(setup, rearFocused: false);
         if (!string.IsNullOrWhiteSpace(reboundStep))
         {
             return reboundStep;
@@ -237,7 +237,7 @@ public sealed partial class TelemetryAnalysisService
 
         if (setup.FrontArb is { } frontArb)
         {
-            return (BuildArbStepAdvice(setup, movingSofter: false, increaseUndersteer: false) ?? $"Zet front ARB van {frontArb} naar {Math.Max(1, frontArb - 1)}")
+            return (BuildArbStepAdvice(setup, rearFocused: false, stiffer: false) ?? $"Zet front ARB van {frontArb} naar {Math.Max(1, frontArb - 1)}")
                 + " voor meer front grip op throttle";
         }
 
@@ -290,10 +290,10 @@ public sealed partial class TelemetryAnalysisService
 
         if (setup.RearArb is { } rearArb)
         {
-            return BuildArbStepAdvice(setup, movingSofter: true, increaseUndersteer: false) ?? $"Zet rear ARB van {rearArb} naar {Math.Max(1, rearArb - 1)}";
+            return BuildArbStepAdvice(setup, rearFocused: true, stiffer: false) ?? $"Zet rear ARB van {rearArb} naar {Math.Max(1, rearArb - 1)}";
         }
 
-        var lowSpeedComplianceStep = BuildLowSpeedComplianceStepAdvice(setup, preferSoftening: true);
+        var lowSpeedComplianceStep = BuildLowSpeedComplianceStepAdvice(setup, rearFocused: true);
         if (!string.IsNullOrWhiteSpace(lowSpeedComplianceStep))
         {
             return lowSpeedComplianceStep;
@@ -499,7 +499,7 @@ public sealed partial class TelemetryAnalysisService
 
         if (intent.Setup.RearArb is { } rearArb)
         {
-            return $"{BuildArbStepAdvice(intent.Setup, movingSofter: true, increaseUndersteer: false) ?? $"Zet rear ARB van {rearArb} naar {Math.Max(1, rearArb - 1)}"} voor meer rear grip. Als de auto daarna lui wordt op rotatie, draai een halve stap terug via ARB/front balance.";
+            return $"{BuildArbStepAdvice(intent.Setup, rearFocused: true, stiffer: false) ?? $"Zet rear ARB van {rearArb} naar {Math.Max(1, rearArb - 1)}"} voor meer rear grip. Als de auto daarna lui wordt op rotatie, draai een halve stap terug via ARB/front balance.";
         }
 
         return "Vul rear wing of rear ARB in bij Huidige setup om een exacte stap te krijgen. Richting: high-speed grip via wing/aero, low-speed grip via ARB, diff, veren, toe en TC.";

@@ -152,7 +152,7 @@ public sealed partial class TelemetryAnalysisService
 			SummaryText = summaryText,
 			TrackType = trackType,
 			OverallShare = overallShare,
-			Laps = laps.Count > 0 ? laps : [new LapFullThrottleMetric { Label = "Sessie", FullThrottleText = overallShare.ToString("P0", CultureInfo.CurrentCulture), TrackType = trackType }]
+			Laps = laps.Count > 0 ? laps : [new LapFullThrottleMetric { Label = "Sessie", IsFastest = false, FullThrottleText = overallShare.ToString("P0", CultureInfo.CurrentCulture), TrackType = trackType }]
 		};
 	}
 

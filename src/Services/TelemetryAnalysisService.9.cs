@@ -126,7 +126,7 @@ public sealed partial class TelemetryAnalysisService
         // Elevation context takes priority over the phase-specific advice. Gear shifts are the
         // exception, because a shift explains the correction more directly than the road profile
         // does.
-        if (track.Kind != TrackElevationKind.Unknown && item.Phase != TelemetryPhase.GearShift)
+        if (track.Kind != TrackElevationKind.None && item.Phase != TelemetryPhase.GearShift)
         {
             return BuildTrackElevationMarkerAdvice(item, location, intent);
         }

@@ -447,7 +447,7 @@ public sealed partial class TelemetryAnalysisService
                 "Test dezelfde exit opnieuw. Wordt de auto rustiger maar mist hij drive, ga 10 Nm terug omhoog.");
         }
 
-        var damper = BuildDamperStepAdvice(intent.Setup, compressionControl: true);
+        var damper = BuildDamperStepAdvice(intent.Setup, rearFocused: true);
         return !string.IsNullOrWhiteSpace(damper)
             ? BuildStartPoint(
                 damper,
@@ -487,14 +487,14 @@ public sealed partial class TelemetryAnalysisService
         // compression control is offered.
         if (IsFormulaVee(intent.Setup.CarPath))
         {
-            var feederDamper = BuildCurbDamperStepAdvice(intent.Setup, compressionControl: false);
+            var feederDamper = BuildCurbDamperStepAdvice(intent.Setup, rearFocused: false);
             return BuildStartPoint(
                 string.IsNullOrWhiteSpace(feederDamper) ? "Test shock setting en ride height rond curbs" : feederDamper,
                 "Dominante correcties vallen samen met curb/suspension impacts. Bij Formula Vee zijn shocks, ride height, camber/toe en rear spring rate de geldige knoppen; diff, TC, rear ARB en wing bestaan hier niet als oplossing.",
                 "Begin met minder agressieve shock setting of iets meer ride-height marge als de auto op de curb grip verliest of wegstuitert. Test exact dezelfde curb opnieuw.");
         }
 
-        var damper = BuildCurbDamperStepAdvice(intent.Setup, compressionControl: true);
+        var damper = BuildCurbDamperStepAdvice(intent.Setup, rearFocused: true);
         return BuildStartPoint(
             string.IsNullOrWhiteSpace(damper) ? "Maak de auto zachter over curbs" : damper,
             "Dominante correcties vallen samen met curb/suspension impacts. Dit is eerder platformcontrole dan een pure gas/remfout.",
