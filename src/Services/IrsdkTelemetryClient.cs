@@ -64,6 +64,8 @@ public sealed class IrsdkTelemetryClient : IDisposable
     {
         EnsureConnected();
         sample = null;
+        // The simulator rotates its buffers every tick, so the tick counts are read afresh.
+        _header = ReadHeader();
         var bufferOffset = BestBufferOffset();
         // An offset of zero or below would point into the header, so it is rejected rather than
         // read as telemetry.
@@ -389,9 +391,9 @@ public sealed class IrsdkTelemetryClient : IDisposable
         var buffers = new IrsdkVarBuf[4];
         for (var i = 0; i < buffers.Length; i++)
         {
-            // The buffer descriptors start at byte 48 and are 8 bytes each: tick count then
-            // offset, four slots in all.
-            var pos = 48 + (i * 8);
+            // The buffer descriptors start at byte 48 and are 16 bytes each: tick count, offset
+            // and two padding ints, four slots in all.
+            var pos = 48 + (i * 16);
             buffers[i] = new IrsdkVarBuf(acc!.ReadInt32(pos), acc.ReadInt32(pos + 4));
         }
 
