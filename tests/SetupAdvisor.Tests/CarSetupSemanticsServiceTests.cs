@@ -3,6 +3,7 @@ using SetupAdvisor.Services;
 
 namespace SetupAdvisor.Tests;
 
+[Collection("ApplicationData")]
 public class CarSetupSemanticsServiceTests(SetupApiHost api) : IClassFixture<SetupApiHost>
 {
     [Fact]
