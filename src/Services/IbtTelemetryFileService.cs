@@ -291,7 +291,7 @@ public sealed class IbtTelemetryFileService
         // Matches the first "key: value" line anywhere in the text. Only the last path segment is
         // matched, so an identically named key under another section can also match. Surrounding
         // quotes are removed.
-        var match = Regex.Match(sessionInfo, Regex.Escape(key) + @":\s*(?<value>[^\r\n]+)");
+        var match = Regex.Match(sessionInfo, Regex.Escape(key.Split(':')[^1]) + @":\s*(?<value>[^\r\n]+)");
         return match.Success ? match.Groups["value"].Value.Trim().Trim('"') : null;
     }
 

@@ -36,6 +36,10 @@ public sealed partial class TelemetryAnalysisService
         var drivingStyleCards = BuildDrivingStyleCards(adviceCards);
         var fullThrottle = BuildFullThrottleAnalysis(analysisRecording);
         var setupCards = BuildSetupAdviceCards(adviceCards, phaseBreakdown, events, analysisRecording, intent).ToList();
+        if (BuildStableAeroAdvice(fullThrottle, events, analysisRecording, intent) is { } stableAeroCard)
+        {
+            setupCards.Add(stableAeroCard);
+        }
 
         // The 0.1-minute floor keeps the events-per-minute rate finite for very short or
         // zero-length recordings.
@@ -316,8 +320,8 @@ public sealed partial class TelemetryAnalysisService
         }
 
         var roughness = AnalyzeTrackRoughness(recording);
-        // Smooth tracks and thin data produce no baseline card.
-        if (!roughness.HasEnoughData || roughness.Kind == TrackRoughnessKind.Smooth)
+        // Mixed tracks and thin data produce no baseline card.
+        if (!roughness.HasEnoughData || roughness.Kind == TrackRoughnessKind.Mixed)
         {
             return null;
         }
