@@ -7,8 +7,8 @@ namespace SetupAdvisor.Tests;
 /// offset at byte 52), 144-byte variable headers, the session YAML and 60 Hz records. The car
 /// (ligierjsp320, dampers at 40 clicks) drives an out-lap from half a lap, three flying laps of 24 s
 /// on a GPS circle and a quarter lap. Two corners per lap: Turn 5 at 31% and Canada Corner at 80%.
-/// Steering corrections (0.3 s against the corner, then back): under braking at Turn 5 in laps 1
-/// and 2, mid-corner on the coast at Canada Corner in the out-lap and laps 1 and 3.
+/// Steering corrections (0.3 s against the corner, then back), by LapCompleted: under braking at
+/// Turn 5 in 1 and 2, mid-corner on the coast at Canada Corner in 0 (the out-lap), 1 and 3.
 /// </summary>
 internal static class IbtTestFile
 {

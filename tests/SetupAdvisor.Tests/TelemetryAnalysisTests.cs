@@ -23,7 +23,7 @@ public class TelemetryAnalysisTests
         Assert.Equal("ligierjsp320", recording.Header.Setup.CarPath);
         Assert.Equal(40, recording.Header.Setup.LeftFrontHighSpeedCompression);
         Assert.Equal(40, recording.Header.Setup.RightRearLowSpeedRebound);
-        // Laps 2 and 3 stay after the warm-up filter: one braking and one mid-corner correction.
+        // LapCompleted 2 and 3 stay after the warm-up filter: one braking and one mid-corner correction.
         Assert.Equal(1, result.PhaseBreakdown.Single(item => item.Label == "Remmen").Count);
         Assert.Equal(1, result.PhaseBreakdown.Single(item => item.Label == "Coast / neutraal").Count);
         Assert.NotEmpty(result.AdviceCards);
@@ -40,7 +40,7 @@ public class TelemetryAnalysisTests
     public void AnalyzePickedLap_CoversThatLapOnly()
     {
         var recording = Loader.Load(IbtTestFile.Write());
-        // As BuildSelectedLapRecording cuts out lap 3 (LapCompleted 2).
+        // As BuildSelectedLapRecording cuts out LapCompleted 2 ("Ronde 3" in the lap list): one braking correction.
         var samples = recording.Samples.Where(sample => sample.LapCompleted == 2 && sample.LapDistPct is >= 0f and <= 1f).OrderBy(sample => sample.ElapsedMicros).ToList();
         var lap = new RecordingData
         {
