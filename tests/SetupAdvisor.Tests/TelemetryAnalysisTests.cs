@@ -7,6 +7,7 @@ namespace SetupAdvisor.Tests;
 /// The .ibt jobs as MainWindow runs them: IbtTelemetryFileService.Load, then Analyze with the
 /// intent BuildTuningIntent makes (the recording's setup, the active symptoms, the language).
 /// </summary>
+[Collection("ApplicationData")]
 public class TelemetryAnalysisTests
 {
     private static readonly IbtTelemetryFileService Loader = new();
