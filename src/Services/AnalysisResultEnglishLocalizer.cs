@@ -173,10 +173,20 @@ internal static class AnalysisResultEnglishLocalizer
         // re-sorted on every call.
         foreach (var (dutch, english) in Replacements.OrderByDescending(item => item.Dutch.Length))
         {
-            // The match is ordinal, ignores case and is not limited to whole words. A short entry
-            // is therefore also replaced where it appears inside a longer word. The English side
-            // is inserted as written, whatever the case of the matched text.
-            translated = translated.Replace(dutch, english, StringComparison.OrdinalIgnoreCase);
+            // The match ignores case and is limited to whole words, so a short entry such as
+            // "voor" is not replaced inside a longer word such as "voordat". The English side is
+            // inserted as written, whatever the case of the matched text. Entries that do not
+            // occur at all are skipped before any pattern is built.
+            if (!translated.Contains(dutch, StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
+            translated = Regex.Replace(
+                translated,
+                $@"(?<!\w){Regex.Escape(dutch)}(?!\w)",
+                english,
+                RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
 
         // This turns counts such as "3 keer" into "3 times". The word list has no stand-alone
@@ -197,24 +207,25 @@ internal static class AnalysisResultEnglishLocalizer
             "The car becomes unstable here about ${seconds}s after throttle application. Peak throttle is about ${throttle}% in gear ${gear}.",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-        // This is the diff preload sentence after the word list has partly rewritten it ("Als de
-        // auto" to "If the car", "lui" to "lazy", "bocht" to "corner", "omhoog" to "up"). The
+        // This is the diff preload sentence after the word list has partly rewritten it ("als de
+        // auto" to "If the car", "Wordt de auto" to "If the car becomes", "lui" to "lazy"). The
         // output is identical to the matching pattern in TranslateDynamicPhrases, so both routes
         // give the same text.
         translated = Regex.Replace(
             translated,
-            @"Test diff preload (?<current>[-\d.,]+) Nm -> (?<target>[-\d.,]+) Nm\. If the car calmer wordt maar te lazy uit de corner komt, ga (?<step>[-\d.,]+) Nm terug up\.",
-            "Test diff preload from ${current} Nm to ${target} Nm. If the car becomes calmer but too lazy on corner exit, add ${step} Nm back.",
+            @"Test diff preload (?<current>[-\d.,]+) Nm -> (?<target>[-\d.,]+) Nm If the car vooral grip verliest zodra rem en gas los zijn\.(?<gap>\s+)If the car becomes te lazy, ga (?<step>[-\d.,]+) Nm terug\.",
+            "Test diff preload from ${current} Nm to ${target} Nm if the car mainly loses grip once brake and throttle are released.${gap}If the car becomes too lazy, go back ${step} Nm.",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // This is the settings pattern for text where "zet" has already become "Set" and "van" has
         // become "of". The lazy setting group takes the shortest name before " of <number>
         // <unit>". For example, "Set rear ARB of 3 mm naar 2 mm" becomes "Set rear ARB from 3 mm
-        // to 2 mm". Units are limited to mm, Nm and %.
+        // to 2 mm". Units are mm, Nm, %, clicks and degrees ("graden" after the word list); the
+        // unit after the current value may be left out, as in "of 40 naar 37 clicks".
         translated = Regex.Replace(
             translated,
-            @"\bSet (?<setting>.+?) of (?<current>[-\d.,]+) (?<unit>mm|Nm|%) naar (?<target>[-\d.,]+) (?<targetUnit>mm|Nm|%)",
-            "Set ${setting} from ${current} ${unit} to ${target} ${targetUnit}",
+            @"\bSet (?<setting>.+?) of (?<current>[-\d.,]+)(?<unit> (?:mm|Nm|%|clicks|degrees))? naar (?<target>[-\d.,]+) (?<targetUnit>mm|Nm|%|clicks|degrees)",
+            "Set ${setting} from ${current}${unit} to ${target} ${targetUnit}",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // This maps a lap number to "lap N". Because of IgnoreCase, capitalised forms are matched
@@ -235,12 +246,13 @@ internal static class AnalysisResultEnglishLocalizer
         // affects a comma used as a thousands separator, and a list with no space after the comma
         // such as "3,4" becomes "3.4".
         translated = Regex.Replace(translated, @"(?<=\d),(?=\d)", ".", RegexOptions.CultureInvariant);
-        // Whitespace before a comma or full stop is removed. This cleans up gaps left by the
-        // replacements, so "lap 3 ." becomes "lap 3.".
-        translated = Regex.Replace(translated, @"\s+([,.])", "$1", RegexOptions.CultureInvariant);
-        // Runs of two or more whitespace characters, including newlines, are collapsed to one
-        // space.
-        translated = Regex.Replace(translated, @"\s{2,}", " ", RegexOptions.CultureInvariant);
+        // Whitespace before a comma or full stop is removed when no word follows the mark. This
+        // cleans up gaps left by the replacements, so "lap 3 ." becomes "lap 3.", while "Deze
+        // .ibt" keeps its space.
+        translated = Regex.Replace(translated, @"\s+([,.])(?!\w)", "$1", RegexOptions.CultureInvariant);
+        // Runs of two or more spaces or tabs are collapsed to one space. Line breaks are kept,
+        // because the analysis breaks card texts into lines.
+        translated = Regex.Replace(translated, @"[^\S\r\n]{2,}", " ", RegexOptions.CultureInvariant);
         return translated.Trim();
     }
 
@@ -261,39 +273,43 @@ internal static class AnalysisResultEnglishLocalizer
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // The current and target captures allow a minus sign, so negative values such as "-2,5%"
-        // are kept.
+        // are kept. The analysis puts a line break before "Wordt"; the gap keeps it.
         translated = Regex.Replace(
             translated,
-            @"Test brake bias (?<current>[-\d.,]+)% -> (?<target>[-\d.,]+)%\. Wordt de achterkant rustiger maar krijg je meer onderstuur of front lock, draai deze stap terug\.",
-            "Test brake bias from ${current}% to ${target}%. If the rear becomes calmer but you get more understeer or front lock, revert this step.",
+            @"Test brake bias (?<current>[-\d.,]+)% -> (?<target>[-\d.,]+)%\.(?<gap>\s+)Wordt de achterkant rustiger maar krijg je meer onderstuur of front lock, draai deze stap terug\.",
+            "Test brake bias from ${current}% to ${target}%.${gap}If the rear becomes calmer but you get more understeer or front lock, revert this step.",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // The step value comes from the text, not from a constant. The fixed sentence in
-        // Replacements that says "add 10 Nm back" is a separate entry.
+        // Replacements that says "add 10 Nm back" is a separate entry. The analysis puts a line
+        // break before "Wordt"; the gap keeps it.
         translated = Regex.Replace(
             translated,
-            @"Test diff preload (?<current>[-\d.,]+) Nm -> (?<target>[-\d.,]+) Nm\. Als de auto rustiger wordt maar te lui uit de bocht komt, ga (?<step>[-\d.,]+) Nm terug omhoog\.",
-            "Test diff preload from ${current} Nm to ${target} Nm. If the car becomes calmer but too lazy on corner exit, add ${step} Nm back.",
+            @"Test diff preload (?<current>[-\d.,]+) Nm -> (?<target>[-\d.,]+) Nm als de auto vooral grip verliest zodra rem en gas los zijn\.(?<gap>\s+)Wordt de auto te lui, ga (?<step>[-\d.,]+) Nm terug\.",
+            "Test diff preload from ${current} Nm to ${target} Nm if the car mainly loses grip once brake and throttle are released.${gap}If the car becomes too lazy, go back ${step} Nm.",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // The lookbehind stops "zet" from matching at the end of a longer word. The setting name
         // may contain only word characters, spaces, slashes and hyphens, and is matched lazily up
-        // to " van <number> <unit>".
+        // to " van <number>". The unit after the current value may be left out, as in "van 40
+        // naar 37 clicks" or "van 45 naar 60 graden".
         translated = Regex.Replace(
             translated,
-            @"(?<!\w)zet (?<setting>[\w /-]+?) van (?<current>[-\d.,]+) (?<unit>mm|Nm|%) naar (?<target>[-\d.,]+) (?<targetUnit>mm|Nm|%)",
-            "Set ${setting} from ${current} ${unit} to ${target} ${targetUnit}",
+            @"(?<!\w)zet (?<setting>[\w /-]+?) van (?<current>[-\d.,]+)(?<unit> (?:mm|Nm|%|clicks|graden))? naar (?<target>[-\d.,]+) (?<targetUnit>mm|Nm|%|clicks|graden)",
+            "Set ${setting} from ${current}${unit} to ${target} ${targetUnit}",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // Both captures are lazy, so each stops at the first ". " that is followed by the expected
         // phrase. A first step that contains its own full stop, such as "2.5", ends the capture
         // early and the sentence will not match. The captured text stays in Dutch at this point;
-        // the word list translates it afterwards.
+        // the word list translates it afterwards. The analysis breaks this text into lines (before
+        // "Als dat" and between the next steps), so the captures run across line breaks and the
+        // gap keeps the break. With one step only, the list after "test daarna:" is empty.
         translated = Regex.Replace(
             translated,
-            @"Probeer eerst: (?<first>.+?)\. Als dat niet genoeg is, test daarna: (?<next>.+?)\.",
-            "Try first: ${first}. If that is not enough, then test: ${next}.",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+            @"Probeer eerst: (?<first>.+?)\.(?<gap>\s+)Als dat niet genoeg is, test daarna: (?<next>.*?)\.",
+            "Try first: ${first}.${gap}If that is not enough, then test: ${next}.",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline);
 
         return translated;
     }
@@ -378,6 +394,9 @@ internal static class AnalysisResultEnglishLocalizer
         ("Middelmatige zekerheid: bruikbaar patroon, maar nog geen grote sample.", "Medium confidence: usable pattern, but not a large sample yet."),
         ("Lage zekerheid: korte of rustige sessie, neem nog een langere run op.", "Low confidence: short or calm session, record a longer run."),
         ("Geen patroon.", "No pattern."),
+        ("Geen dominant instabiliteitspatroon gevonden.", "No dominant instability pattern found."),
+        ("correctiemoment in", "correction moment in"),
+        ("correctiemomenten in", "correction moments in"),
         ("domineert met", "dominates with"),
         ("correctie-events", "correction events"),
         ("van totaal", "of total"),
@@ -415,6 +434,17 @@ internal static class AnalysisResultEnglishLocalizer
         ("Doel", "Goal"),
         ("Gevoel", "Feel"),
         ("Ervaren setupklacht", "Reported setup symptom"),
+        ("Ervaren: onderstuur in high-speed bochten", "Reported: understeer in high-speed corners"),
+        ("Ervaren: onrust bij bocht exits", "Reported: instability on corner exits"),
+        ("Ervaren: onrust bij aanremmen", "Reported: instability under braking"),
+        ("Ervaren: te weinig straightline snelheid", "Reported: too little straight-line speed"),
+        ("Ervaren: te weinig reactie bij insturen", "Reported: too little response at turn-in"),
+        ("Ervaren: overstuur mid-corner", "Reported: mid-corner oversteer"),
+        ("Ervaren: onrust over curbs en hobbels", "Reported: instability over curbs and bumps"),
+        ("Ervaren: onderstuur op power", "Reported: understeer on power"),
+        ("Ervaren: voorwielen blokkeren snel", "Reported: front wheels lock quickly"),
+        ("Ervaren: te weinig tractie", "Reported: too little traction"),
+        ("Ervaren: bottoming of platform raakt grond", "Reported: bottoming or the platform touches the ground"),
         ("Begin met deze setup-aanpassing", "Start with this setup adjustment"),
         ("Begin met opnieuw meten", "Start by measuring again"),
         ("Er is geen huidige setupwaarde beschikbaar", "There is no current setup value available"),
@@ -439,8 +469,12 @@ internal static class AnalysisResultEnglishLocalizer
         ("keer moest je kort tegensturen nadat de auto bij entry/mid-corner te veel rotatie of laterale load kreeg.", "times you had to make a brief counter-steer correction after the car had too much rotation or lateral load at entry/mid-corner."),
         ("Dit is een coureursfout, geen setupfix: eerder of iets harder rechtuit remmen, daarna rustiger insturen. Bij een crest/heuvel wordt de auto lichter, dus neem daar minder entry speed mee en wacht met extra stuurhoek tot de auto weer geladen is.", "This is a driving input issue, not a setup fix: brake earlier or a little harder in a straight line, then turn in more smoothly. At a crest the car becomes lighter, so carry less entry speed and wait to add steering angle until the car is loaded again."),
         ("snelle stuurbewegingen werden kort gevolgd door een correctie.", "fast steering movements were shortly followed by a correction."),
-        ("Bouw stuurhoek rustiger op en wacht met extra stuur tot de auto is geladen. Blijft de onrust daarna, kijk pas naar de setup.", "Build steering angle more smoothly and wait to add steering until the car is loaded. Only look at setup if the instability remains afterwards."),
+        ("Bouw stuurhoek rustiger op en wacht met extra stuur tot de auto is geladen.", "Build steering angle more smoothly and wait to add steering until the car is loaded."),
+        ("Blijft de onrust daarna, kijk pas naar de setup.", "Only look at setup if the instability remains afterwards."),
         ("keer volgde kort na snelle gasopbouw een correctie of duidelijke exit-onrust. Snelle gasopbouw zonder onbalans telt niet mee.", "times a correction or clear exit instability followed shortly after a fast throttle build-up. Fast throttle application without imbalance is not counted."),
+        ("keer was er veel remdruk terwijl je al betekenisvol instuurde. Niet vaak genoeg voor de hoofdoorzaak, wel iets om scherp op te blijven.", "times there was high brake pressure while you were already turning in noticeably. Not often enough to be the main cause, but something to stay sharp on."),
+        ("snelle remreleases werden gevolgd door onrust bij insturen.", "fast brake releases were followed by instability at turn-in."),
+        ("snelle remrelease werd gevolgd door onrust bij insturen.", "fast brake release was followed by instability at turn-in."),
         ("Er is ook een sterk curb/suspension patroon zichtbaar. Vergelijk dezelfde exits zonder curb of met minder curb; blijft de onbalans dan weg, maak de auto eerst zachter over curbs met high-speed demping.", "There is also a strong curb/suspension pattern. Compare the same exits without the curb or with less curb; if the imbalance disappears, first make the car softer over curbs with high-speed damping."),
         ("Van 0 naar 100% binnen een seconde kan prima zijn als de auto recht genoeg staat of grip over heeft. Deze kaart kijkt daarom naar gevolgschade: snelle throttle plus onbalans erna. Bouw gas in die bochten vloeiender op tot de stuurhoek afneemt; blijft het daarna gebeuren, kijk pas naar diff preload/power locking, rear ARB, TC of rear ride height.", "Going from 0 to 100% within a second can be fine when the car is straight enough or has spare grip. This card therefore looks for the consequence: fast throttle followed by imbalance. Apply the throttle more progressively in those corners until steering angle reduces; only then consider diff preload/power locking, rear ARB, TC or rear ride height if it continues."),
         ("De auto wordt vooral onrustig wanneer je uit de bocht op gas gaat.", "The car becomes unstable mainly when you apply throttle on corner exit."),
@@ -464,7 +498,14 @@ internal static class AnalysisResultEnglishLocalizer
         ("Scenario: high-speed onderstuur", "Scenario: high-speed understeer"),
         ("Algemene setup-prioriteit", "General setup priority"),
         ("Begin met de basis: rijhoogte, dempers en aero moeten eerst in een stabiel venster zitten.", "Start with the basics: ride height, dampers and aero must first be within a stable operating window."),
-        ("Rijd zo laag mogelijk zonder bodemcontact. Gebruik dempers om de reactie op curbs en insturen te sturen: hogere waarden maken de auto directer, lagere waarden maken hem rustiger. Gebruik daarna pas vleugel/splitter om de balans bij te trimmen.", "Run as low as possible without bottoming. Use dampers to tune the response over curbs and at turn-in: higher values make the car more direct, lower values make it calmer. Only then use wing/splitter to trim the balance."),
+        ("Damper-test voor curb-onrust beschikbaar", "Damper test for curb instability available"),
+        ("Deze .ibt bevat damperwaarden en veringsdata. De analyse vond geen dominant curb-patroon, maar je kunt wel een gerichte damper-test doen.", "This .ibt contains damper values and suspension data. The analysis found no dominant curb pattern, but you can run a targeted damper test."),
+        ("baseline voor dempers", "baseline for dampers"),
+        ("De hele baan leest als", "The whole track reads as"),
+        ("niet alleen een losse curb. De huidige demperstand staat duidelijk buiten een passend startgebied.", "not just a single curb. The current damper settings are clearly outside a suitable starting range."),
+        ("Zet brake bias 0.3% naar voren", "Move brake bias 0.3% forward"),
+        ("Rijd zo laag mogelijk zonder bodemcontact. Gebruik dempers om de reactie op curbs en insturen te sturen: hogere waarden maken de auto directer, lagere waarden maken hem rustiger.", "Run as low as possible without bottoming. Use dampers to tune the response over curbs and at turn-in: higher values make the car more direct, lower values make it calmer."),
+        ("Gebruik daarna pas vleugel/splitter om de balans bij te trimmen.", "Only then use wing/splitter to trim the balance."),
         ("Minder negatieve rear camber", "Less negative rear camber"),
         ("Meest voorkomende trackposities:", "Most common track positions:"),
         ("Voor deze track is nog geen bochtnaam-map beschikbaar; op de trackmap worden rijstijlpunten als vierkantjes getoond wanneer GPS beschikbaar is.", "No corner-name map is available for this track yet; driving-style points are shown as squares on the track map when GPS is available."),
@@ -530,7 +571,7 @@ internal static class AnalysisResultEnglishLocalizer
         ("Meer tractie op throttle", "More traction on throttle"),
         ("De correcties clusteren bij accelereren uit de bocht. Dat past bij power-on overstuur of een diff/rear axle die te agressief oppakt.", "The corrections cluster while accelerating out of the corner. This matches power-on oversteer or a diff/rear axle that engages too aggressively."),
         ("De auto wordt hier onrustig terwijl je remt of net instuurt.", "The car becomes unstable here while braking or just beginning to turn in."),
-        ("Probeer eerst meer rear grip onder gas: minder diff preload, minder on-throttle locking, zachtere rear ARB of iets zachtere rear LS compression. Gebruik TC alleen als snelle check, en alleen met bekende richting voor deze auto.", "First try more rear grip on throttle: less diff preload, less on-throttle locking, a softer rear ARB or slightly softer rear low-speed compression. Use TC only as a quick check and only when the direction is known for this car."),
+        ("Probeer eerst meer rear grip onder gas: minder diff preload, minder on-throttle locking, minder rear drive split, zachtere rear ARB of iets zachtere rear LS compression. Gebruik TC alleen als snelle check, en alleen met bekende richting voor deze auto.", "First try more rear grip on throttle: less diff preload, less on-throttle locking, less rear drive split, a softer rear ARB or slightly softer rear low-speed compression. Use TC only as a quick check and only when the direction is known for this car."),
         ("Richting onbekend voor deze auto; controleer in iRacing of hoger of lager meer effect betekent.", "Direction is unknown for this car; check in iRacing whether higher or lower has more effect."),
         ("Maak traction control meer.", "Increase traction control."),
         ("Maak traction control minder.", "Reduce traction control."),
