@@ -492,6 +492,8 @@ internal static class AnalysisResultEnglishLocalizer
         ("Scenario: corner-exit overstuur", "Scenario: corner-exit oversteer"),
         ("Scenario: verlies van controle onder remmen", "Scenario: loss of control under braking"),
         ("Scenario: remmen blokkeren vaak", "Scenario: frequent brake lockups"),
+        ("blokkeert bij remmen", "locks under braking"),
+        ("Ook zichtbaar: onrust op corner exit", "Also visible: instability on corner exit"),
         ("Scenario: turn-in of lift-off overstuur", "Scenario: turn-in or lift-off oversteer"),
         ("Scenario: curb of bump destabiliseert de auto", "Scenario: curb or bump destabilises the car"),
         ("Scenario: lage topsnelheid", "Scenario: low top speed"),
