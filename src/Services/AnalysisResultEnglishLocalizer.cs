@@ -221,11 +221,12 @@ internal static class AnalysisResultEnglishLocalizer
         // become "of". The lazy setting group takes the shortest name before " of <number>
         // <unit>". For example, "Set rear ARB of 3 mm naar 2 mm" becomes "Set rear ARB from 3 mm
         // to 2 mm". Units are mm, Nm, %, clicks and degrees ("graden" after the word list); the
-        // unit after the current value may be left out, as in "of 40 naar 37 clicks".
+        // unit after the current value may be left out, as in "of 40 naar 37 clicks", and "%" may
+        // follow the number directly.
         translated = Regex.Replace(
             translated,
-            @"\bSet (?<setting>.+?) of (?<current>[-\d.,]+)(?<unit> (?:mm|Nm|%|clicks|degrees))? naar (?<target>[-\d.,]+) (?<targetUnit>mm|Nm|%|clicks|degrees)",
-            "Set ${setting} from ${current}${unit} to ${target} ${targetUnit}",
+            @"\bSet (?<setting>.+?) of (?<current>[-\d.,]+)(?<unit> ?(?:mm|Nm|%|clicks|degrees))? naar (?<target>[-\d.,]+)(?<targetUnit> ?(?:mm|Nm|%|clicks|degrees))",
+            "Set ${setting} from ${current}${unit} to ${target}${targetUnit}",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // This maps a lap number to "lap N". Because of IgnoreCase, capitalised forms are matched
@@ -292,11 +293,12 @@ internal static class AnalysisResultEnglishLocalizer
         // The lookbehind stops "zet" from matching at the end of a longer word. The setting name
         // may contain only word characters, spaces, slashes and hyphens, and is matched lazily up
         // to " van <number>". The unit after the current value may be left out, as in "van 40
-        // naar 37 clicks" or "van 45 naar 60 graden".
+        // naar 37 clicks" or "van 45 naar 60 graden", and "%" may follow the number directly, as
+        // in "van 52.8% naar 53.1%".
         translated = Regex.Replace(
             translated,
-            @"(?<!\w)zet (?<setting>[\w /-]+?) van (?<current>[-\d.,]+)(?<unit> (?:mm|Nm|%|clicks|graden))? naar (?<target>[-\d.,]+) (?<targetUnit>mm|Nm|%|clicks|graden)",
-            "Set ${setting} from ${current}${unit} to ${target} ${targetUnit}",
+            @"(?<!\w)zet (?<setting>[\w /-]+?) van (?<current>[-\d.,]+)(?<unit> ?(?:mm|Nm|%|clicks|graden))? naar (?<target>[-\d.,]+)(?<targetUnit> ?(?:mm|Nm|%|clicks|graden))",
+            "Set ${setting} from ${current}${unit} to ${target}${targetUnit}",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // Both captures are lazy, so each stops at the first ". " that is followed by the expected
@@ -404,6 +406,11 @@ internal static class AnalysisResultEnglishLocalizer
         ("Geen rempunten op de trackmap.", "No braking points on the track map."),
         ("Geen exitpunten op de trackmap.", "No exit points on the track map."),
         ("Geen schakelmomenten op de trackmap.", "No shift points on the track map."),
+        ("Geen remmen-punten op de trackmap.", "No braking points on the track map."),
+        ("Geen coast / neutraal-punten op de trackmap.", "No coast / neutral points on the track map."),
+        ("Geen accelereren-punten op de trackmap.", "No accelerating points on the track map."),
+        ("Geen opschakelen-punten op de trackmap.", "No upshift points on the track map."),
+        ("Geen curb / suspension-punten op de trackmap.", "No curb / suspension points on the track map."),
         ("Geen relevante midden-bocht correcties gevonden.", "No relevant mid-corner corrections found."),
         ("Geen duidelijke rem-instabiliteit gevonden.", "No clear braking instability found."),
         ("Geen duidelijke power-on correcties gevonden.", "No clear power-on corrections found."),
@@ -483,16 +490,20 @@ internal static class AnalysisResultEnglishLocalizer
         ("Dominante correcties zitten op corner exit. Rear toe/camber bepaalt hoeveel rust en drive de achteras heeft zodra je gas opbouwt.", "Dominant corrections occur on corner exit. Rear toe/camber determines how much stability and drive the rear axle has as you apply throttle."),
         ("Test dit als kleine stap. Meer rear toe-in geeft vaak meer stabiliteit maar kost wat snelheid en bandentemperatuur. Minder negatieve rear camber kan drive helpen, maar te weinig camber kost grip in lange bochten.", "Test this as a small step. More rear toe-in often adds stability but costs some speed and tire temperature. Less negative rear camber can help drive, but too little camber costs grip in long corners."),
         ("Dominante correcties zitten op corner exit. Minder preload maakt de diff minder agressief bij het oppakken van gas en geeft de achteras meer vrijheid.", "Dominant corrections occur on corner exit. Less preload makes the differential less aggressive as you pick up the throttle and gives the rear axle more freedom."),
-        ("Als exit daarna stabieler is maar de auto te lui wordt, ga 10 Nm terug omhoog. Blijft de correctie, test daarna rear ARB zachter of TC lager/hoger afhankelijk van wielspin.", "If the exit becomes more stable but the car feels too lazy, add 10 Nm back. If the correction remains, then test a softer rear ARB or adjust TC depending on wheelspin."),
+        ("Als exit daarna stabieler is maar de auto te lui wordt, ga 10 Nm terug omhoog.", "If the exit becomes more stable but the car feels too lazy, add 10 Nm back."),
+        ("Blijft de correctie, test daarna rear ARB zachter of TC lager/hoger afhankelijk van wielspin.", "If the correction remains, then test a softer rear ARB or adjust TC depending on wheelspin."),
         ("Dominante correcties zitten op corner exit. Een zachtere rear ARB geeft meer mechanische rear grip bij throttle pickup.", "Dominant corrections occur on corner exit. A softer rear ARB gives more mechanical rear grip at throttle pickup."),
         ("Test of de auto rustiger uit de bocht komt. Als rotatie mid-corner te traag wordt, draai deze stap terug en pak diff preload/power locking aan.", "Check whether the car exits the corner more calmly. If mid-corner rotation becomes too slow, revert this step and address diff preload/power locking."),
         ("Dominante correcties zitten op corner exit. Een TC-stap kan helpen als de auto of motorinput de achterbanden hard grip laat verliezen.", "Dominant corrections occur on corner exit. A TC step can help when the car or engine input makes the rear tires lose grip abruptly."),
-        ("Gebruik dit als snelle validatie. Als de auto stabieler wordt maar drive verliest, zet TC terug en los het mechanisch op met diff preload of rear ARB.", "Use this as a quick validation. If the car becomes more stable but loses drive, revert TC and solve it mechanically with diff preload or rear ARB."),
+        ("Gebruik dit als snelle validatie.", "Use this as a quick validation."),
+        ("Als de auto stabieler wordt maar drive verliest, zet TC terug en los het mechanisch op met diff preload of rear ARB.", "If the car becomes more stable but loses drive, revert TC and solve it mechanically with diff preload or rear ARB."),
         ("Als jouw auto geen diff preload heeft, gebruik de equivalente power-locking stap omlaag of zet rear ARB 1 klik zachter.", "If your car has no diff preload, use the equivalent lower power-locking step or soften the rear ARB by one click."),
         ("Scenario: corner-exit overstuur", "Scenario: corner-exit oversteer"),
         ("Scenario: verlies van controle onder remmen", "Scenario: loss of control under braking"),
         ("Scenario: remmen blokkeren vaak", "Scenario: frequent brake lockups"),
         ("blokkeert bij remmen", "locks under braking"),
+        ("lockupmoment gevonden tijdens remmen.", "lockup moment found under braking."),
+        ("lockupmomenten gevonden tijdens remmen.", "lockup moments found under braking."),
         ("Ook zichtbaar: onrust op corner exit", "Also visible: instability on corner exit"),
         ("Scenario: turn-in of lift-off overstuur", "Scenario: turn-in or lift-off oversteer"),
         ("Scenario: curb of bump destabiliseert de auto", "Scenario: curb or bump destabilises the car"),
@@ -506,6 +517,7 @@ internal static class AnalysisResultEnglishLocalizer
         ("De hele baan leest als", "The whole track reads as"),
         ("niet alleen een losse curb. De huidige demperstand staat duidelijk buiten een passend startgebied.", "not just a single curb. The current damper settings are clearly outside a suitable starting range."),
         ("Zet brake bias 0.3% naar voren", "Move brake bias 0.3% forward"),
+        ("Als de auto alleen bij trail-braking loskomt, test daarna diff coast/preload hoger of meer rear toe-in.", "If the car only breaks loose under trail braking, then test higher diff coast/preload or more rear toe-in."),
         ("Rijd zo laag mogelijk zonder bodemcontact. Gebruik dempers om de reactie op curbs en insturen te sturen: hogere waarden maken de auto directer, lagere waarden maken hem rustiger.", "Run as low as possible without bottoming. Use dampers to tune the response over curbs and at turn-in: higher values make the car more direct, lower values make it calmer."),
         ("Gebruik daarna pas vleugel/splitter om de balans bij te trimmen.", "Only then use wing/splitter to trim the balance."),
         ("Minder negatieve rear camber", "Less negative rear camber"),
@@ -561,6 +573,13 @@ internal static class AnalysisResultEnglishLocalizer
         ("binnenkant", "inside"),
         ("buitenkant", "outside"),
         ("warmer dan", "warmer than"),
+        ("Voorbanden: binnen/midden/buiten", "Front tires: inside/middle/outside"),
+        ("Achterbanden: binnen/midden/buiten", "Rear tires: inside/middle/outside"),
+        ("de binnenkant is", "the inside is"),
+        ("de buitenkant is", "the outside is"),
+        ("warmer dan de binnenkant", "warmer than the inside"),
+        ("warmer dan de buitenkant", "warmer than the outside"),
+        ("Dat is duidelijk genoeg om als track-specifieke pressure split te testen, maar niet om links/rechts gelijk te trekken.", "That is clear enough to test as a track-specific pressure split, but not to even out left/right."),
         ("Maak front camber iets negatiever", "Make front camber slightly more negative"),
         ("Maak front camber iets minder negatief", "Make front camber slightly less negative"),
         ("Maak rear camber iets negatiever", "Make rear camber slightly more negative"),
@@ -574,7 +593,8 @@ internal static class AnalysisResultEnglishLocalizer
         ("De correcties clusteren bij accelereren uit de bocht. Dat past bij power-on overstuur of een diff/rear axle die te agressief oppakt.", "The corrections cluster while accelerating out of the corner. This matches power-on oversteer or a diff/rear axle that engages too aggressively."),
         ("De auto wordt hier onrustig terwijl je remt of net instuurt.", "The car becomes unstable here while braking or just beginning to turn in."),
         ("Probeer eerst meer rear grip onder gas: minder diff preload, minder on-throttle locking, minder rear drive split, zachtere rear ARB of iets zachtere rear LS compression. Gebruik TC alleen als snelle check, en alleen met bekende richting voor deze auto.", "First try more rear grip on throttle: less diff preload, less on-throttle locking, less rear drive split, a softer rear ARB or slightly softer rear low-speed compression. Use TC only as a quick check and only when the direction is known for this car."),
-        ("Richting onbekend voor deze auto; controleer in iRacing of hoger of lager meer effect betekent.", "Direction is unknown for this car; check in iRacing whether higher or lower has more effect."),
+        ("Richting onbekend voor deze auto", "Direction is unknown for this car"),
+        ("controleer in iRacing of hoger of lager meer effect betekent.", "check in iRacing whether higher or lower has more effect."),
         ("Maak traction control meer.", "Increase traction control."),
         ("Maak traction control minder.", "Reduce traction control."),
         ("Meer high-speed grip", "More high-speed grip"),
@@ -604,6 +624,7 @@ internal static class AnalysisResultEnglishLocalizer
         ("De correcties zitten", "The corrections are"),
         ("De correcties vallen vaak", "The corrections often occur"),
         ("De meeste correcties gebeuren", "Most corrections happen"),
+        ("De meeste correcties gebeuren tijdens remmen of turn-in. Dat wijst op een achterkant die te licht of te los wordt bij load transfer naar voren.", "Most corrections happen under braking or at turn-in. That points to a rear that becomes too light or too loose as load transfers forward."),
         ("De auto wordt hier onrustig", "The car becomes unstable here"),
         ("De correctie valt samen met", "The correction coincides with"),
         ("Power-on overstuur lijkt duidelijk aanwezig.", "Power-on oversteer seems clearly present."),
@@ -622,6 +643,12 @@ internal static class AnalysisResultEnglishLocalizer
         ("rear ARB", "rear ARB"),
         ("ARB blades", "ARB blades"),
         ("ARB options", "ARB options"),
+        ("ARB options blijft", "ARB options stays"),
+        ("Dit is de bump-stop marge in iRacing en verandert balans/drag minder dan ride height.", "This is the bump-stop margin in iRacing and changes balance/drag less than ride height."),
+        ("Blijft de auto de grond raken, verhoog daarna pas", "If the car still touches the ground, only then raise"),
+        ("Raakt hij niet de grond of bump rubber, maak", "If it does not touch the ground or bump rubber, make"),
+        ("Maak high-speed compression 1-2 clicks zachter aan de as die de curb raakt.", "Make high-speed compression 1-2 clicks softer on the axle that hits the curb."),
+        ("Blijft de klap hard, geef bump rubber gap of ride height 1-2 mm extra marge.", "If the impact stays hard, give bump rubber gap or ride height 1-2 mm extra margin."),
         ("graden", "degrees"),
         ("naar voren", "forward"),
         ("naar achteren", "rearward"),

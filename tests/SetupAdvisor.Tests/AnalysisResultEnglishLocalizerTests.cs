@@ -11,22 +11,31 @@ namespace SetupAdvisor.Tests;
 [Collection("ApplicationData")]
 public class AnalysisResultEnglishLocalizerTests
 {
-    private static readonly string[] DutchWords = ["de", "het", "een", "van", "naar", "je", "wordt", "bij", "en"];
+    private static readonly string[] DutchWords = ["de", "het", "een", "van", "naar", "je", "wordt", "bij", "en", "deze", "tijdens", "om", "blijft", "geef", "binnen", "controleer"];
     private static readonly string[] MixedWords = ["frontzichtig", "geMediumde", "righte", "highere", "Pointen", "frontdat"];
+
+    // Tyre pressures and last temperatures (left 10C warmer), a rear ARB with options, brake bias
+    // and TC, and no dampers: the reported symptoms then give their setup steps and fallbacks.
+    private static readonly string FullSetup = " Tires:\n"
+        + string.Concat(from side in new[] { ("Left", 150, 90), ("Right", 140, 80) } from axle in new[] { "Front", "Rear" }
+            select $"  {side.Item1}{axle}:\n   StartingPressure: {side.Item2} kPa\n   LastHotPressure: {side.Item2 + 20} kPa\n   LastTempsOMI: {side.Item3}C, {side.Item3}C, {side.Item3}C\n")
+        + " Chassis:\n  Rear:\n   ArbOptions: Small\n   ArbBlades: 45\n  InCarAdjustments:\n   BrakePressureBias: 52.8%\n   TractionControl: 5\n";
 
     [Fact]
     public void Translate_GivesEnglishCardsWithTheirLineBreaksAndLeavesTheDutchResult()
     {
-        var recording = new IbtTelemetryFileService().Load(IbtTestFile.Write());
-        // Without a symptom and with one, which adds its "Ervaren: …" card.
-        foreach (var symptoms in new SetupSymptomSelection[][] { [], [new() { Key = SetupSymptomKey.CurbInstability, Severity = 3 }] })
+        SetupSymptomSelection[] reported = [.. new[] { SetupSymptomKey.CurbInstability, SetupSymptomKey.ExitInstability, SetupSymptomKey.BrakingInstability }
+            .Select(key => new SetupSymptomSelection { Key = key, Severity = 3 })];
+        // The dampers-only and the full setup, each without a symptom and with the reported ones, which add their "Ervaren: …" cards.
+        foreach (var recording in new[] { IbtTestFile.Write(), IbtTestFile.Write(carSetup: FullSetup) }.Select(new IbtTelemetryFileService().Load))
+        foreach (var symptoms in new[] { [], reported })
         {
             var dutch = new TelemetryAnalysisService().Analyze(recording, new SetupTuningIntent { Symptoms = symptoms, Setup = recording.Header.Setup, LanguageCode = "nl" });
             var dutchTexts = Cards(dutch).Select(card => card.Title + card.Summary + card.Why).Append(dutch.DominantPattern).ToList();
 
             var english = AnalysisResultEnglishLocalizer.Translate(dutch);
 
-            var shown = Cards(english).SelectMany(card => new[] { card.Title, card.Summary }).Append(english.DominantPattern).Concat(english.PhaseBreakdown.Select(item => item.Label)).ToList();
+            var shown = Cards(english).SelectMany(card => new[] { card.Title, card.Summary }).Append(english.DominantPattern).Concat(english.PhaseBreakdown.SelectMany(item => new[] { item.Label, item.MapHint })).ToList();
             Assert.DoesNotContain(shown, text => DutchWords.Any(word => HasWord(text, word)));
             Assert.DoesNotContain(shown.Concat(Cards(english).Select(card => card.Why)).Concat(english.PhaseBreakdown.Select(item => item.MapHint)), text => MixedWords.Any(text.Contains));
             Assert.Equal(Cards(dutch).Select(card => (card.Summary + card.Why).Count(c => c == '\n')), Cards(english).Select(card => (card.Summary + card.Why).Count(c => c == '\n')));

@@ -9,6 +9,8 @@ namespace SetupAdvisor.Tests;
 /// on a GPS circle and a quarter lap. Two corners per lap: Turn 5 at 31% and Canada Corner at 80%.
 /// Steering corrections (0.3 s against the corner, then back), by LapCompleted: under braking at
 /// Turn 5 in 1 and 2, mid-corner on the coast at Canada Corner in 0 (the out-lap), 1 and 3.
+/// The left front wheel locks under braking, and every tyre's inside runs 12C warmer
+/// than its outside.
 /// </summary>
 internal static class IbtTestFile
 {
@@ -20,20 +22,22 @@ internal static class IbtTestFile
         ("SessionTime", 5), ("IsOnTrack", 1), ("LapCompleted", 2), ("LapDistPct", 4), ("Speed", 4),
         ("SteeringWheelAngle", 4), ("LatAccel", 4), ("LongAccel", 4), ("YawRate", 4), ("Throttle", 4),
         ("Brake", 4), ("Gear", 2), ("RPM", 4), ("Lat", 5), ("Lon", 5),
-        ("LFshockDefl", 4), ("RFshockDefl", 4), ("LRshockDefl", 4), ("RRshockDefl", 4)
+        ("LFshockDefl", 4), ("RFshockDefl", 4), ("LRshockDefl", 4), ("RRshockDefl", 4),
+        ("LFspeed", 4), ("RFspeed", 4), ("LRspeed", 4), ("RRspeed", 4),
+        .. from tyre in new[] { "LF", "RF", "LR", "RR" } from band in new[] { "CL", "CM", "CR" } select (tyre + "temp" + band, 4)
     ];
 
     private static readonly (int Lap, int Corner)[] Corrections = [(0, 1), (1, 0), (1, 1), (2, 0), (3, 1)];
 
     /// <summary>
     /// shockSwing is the shock travel amplitude in metres at 1 Hz: 0.002 reads as a smooth track,
-    /// 0.02 as a mixed one.
+    /// 0.02 as a mixed one. carSetup replaces the CarSetup body, which by default holds the dampers.
     /// </summary>
-    public static string Write(bool outLapOnly = false, bool onTrack = true, double shockSwing = 0.002)
+    public static string Write(bool outLapOnly = false, bool onTrack = true, double shockSwing = 0.002, string? carSetup = null)
     {
         var session = new StringBuilder("---\nWeekendInfo:\n TrackName: roadamerica full\n TrackDisplayShortName: Road America\n"
-            + "DriverInfo:\n DriverCarIdx: 0\n DriverCarPath: ligierjsp320\nCarSetup:\n UpdateCount: 1\n Dampers:\n");
-        foreach (var corner in new[] { "LeftFront", "RightFront", "LeftRear", "RightRear" })
+            + "DriverInfo:\n DriverCarIdx: 0\n DriverCarPath: ligierjsp320\nCarSetup:\n UpdateCount: 1\n" + (carSetup ?? " Dampers:\n"));
+        foreach (var corner in carSetup is null ? ["LeftFront", "RightFront", "LeftRear", "RightRear"] : Array.Empty<string>())
         {
             session.Append($"  {corner}Damper:\n   LsCompDamping: 40 clicks\n   HsCompDamping: 40 clicks\n   LsRbdDamping: 40 clicks\n   HsRbdDamping: 40 clicks\n");
         }
@@ -120,7 +124,8 @@ internal static class IbtTestFile
         [
             time, onTrack ? 1 : 0, lap, pct, speed, steer, lat, longAccel, yaw, throttle, brake, 4, 7000,
             43.8 + 300 / 110540.0 * Math.Cos(angle), -87.99 + 300 / 80300.0 * Math.Sin(angle),
-            shock, shock, shock, shock
+            shock, shock, shock, shock, brake > 0 ? 0 : speed, speed, speed, speed,
+            80, 85, 92, 92, 85, 80, 80, 85, 92, 92, 85, 80
         ];
     }
 }
