@@ -27,6 +27,10 @@ internal static class IbtTestFile
         .. from tyre in new[] { "LF", "RF", "LR", "RR" } from band in new[] { "CL", "CM", "CR" } select (tyre + "temp" + band, 4)
     ];
 
+    private static readonly string DamperSetup = " Dampers:\n" + string.Concat(
+        from corner in new[] { "LeftFront", "RightFront", "LeftRear", "RightRear" }
+        select $"  {corner}Damper:\n   LsCompDamping: 40 clicks\n   HsCompDamping: 40 clicks\n   LsRbdDamping: 40 clicks\n   HsRbdDamping: 40 clicks\n");
+
     private static readonly (int Lap, int Corner)[] Corrections = [(0, 1), (1, 0), (1, 1), (2, 0), (3, 1)];
 
     /// <summary>
@@ -35,14 +39,9 @@ internal static class IbtTestFile
     /// </summary>
     public static string Write(bool outLapOnly = false, bool onTrack = true, double shockSwing = 0.002, string? carSetup = null)
     {
-        var session = new StringBuilder("---\nWeekendInfo:\n TrackName: roadamerica full\n TrackDisplayShortName: Road America\n"
-            + "DriverInfo:\n DriverCarIdx: 0\n DriverCarPath: ligierjsp320\nCarSetup:\n UpdateCount: 1\n" + (carSetup ?? " Dampers:\n"));
-        foreach (var corner in carSetup is null ? ["LeftFront", "RightFront", "LeftRear", "RightRear"] : Array.Empty<string>())
-        {
-            session.Append($"  {corner}Damper:\n   LsCompDamping: 40 clicks\n   HsCompDamping: 40 clicks\n   LsRbdDamping: 40 clicks\n   HsRbdDamping: 40 clicks\n");
-        }
-
-        var sessionBytes = Encoding.Latin1.GetBytes(session.Append("...\n").ToString());
+        var session = "---\nWeekendInfo:\n TrackName: roadamerica full\n TrackDisplayShortName: Road America\n"
+            + "DriverInfo:\n DriverCarIdx: 0\n DriverCarPath: ligierjsp320\nCarSetup:\n UpdateCount: 1\n" + (carSetup ?? DamperSetup) + "...\n";
+        var sessionBytes = Encoding.Latin1.GetBytes(session);
         var sizes = Variables.Select(item => item.Type switch { 1 => 1, 5 => 8, _ => 4 }).ToArray();
         var bufLen = sizes.Sum();
         var varHeaderOffset = 112;
