@@ -384,8 +384,10 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         LicenseMessage = IsLicensed
             ? IsStoreBuild ? T("StoreLicenseActive") : T("TwitchTrialActive")
             : IsStoreBuild ? T("StoreLicenseInitial") : T("TeamLicenseInitial");
-        UpdateStatusSummary = IsStoreBuild ? T("StoreUpdates") : T("NotChecked");
-        UpdateMessage = IsStoreBuild ? T("StoreUpdatesBody") : T("UpdateInitial");
+        UpdateStatusSummary = IsStoreBuild ? T("StoreUpdates") : _pendingUpdate is not null ? T("UpdateAvailable") : T("NotChecked");
+        UpdateMessage = IsStoreBuild ? T("StoreUpdatesBody")
+            : _pendingUpdate is not null ? string.IsNullOrWhiteSpace(_pendingUpdate.Notes) ? Tf("UpdateReadyFormat", _pendingUpdate.Version) : _pendingUpdate.Notes
+            : T("UpdateInitial");
         RefreshSetupSymptomsText();
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SetupDirectionSummary)));
 
@@ -2194,7 +2196,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return fallbackRecordings;
         }
 
-        return null;
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxlaRio", "SetupAdvisor", "Recordings");
     }
 
     private static string? ResolveIbtTelemetryFolder()

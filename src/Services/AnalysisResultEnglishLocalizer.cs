@@ -166,6 +166,20 @@ internal static class AnalysisResultEnglishLocalizer
         // been swapped, so these patterns would no longer match.
         var translated = TranslateDynamicPhrases(text);
 
+        // This maps a lap number to "lap N", and a capitalised one to "Lap N". It runs before the
+        // word list, which would otherwise have turned "Ronde" into "Lap" already.
+        translated = Regex.Replace(
+            translated,
+            @"\bronde\s+(\d+)\b",
+            "lap $1",
+            RegexOptions.CultureInvariant);
+
+        translated = Regex.Replace(
+            translated,
+            @"\bRonde\s+(\d+)",
+            "Lap $1",
+            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
         // Longer entries are applied first so that a whole phrase wins over the shorter words
         // inside it. For example, "Vergelijking met vorige telemetry" is replaced before
         // "Vergelijking", and "voor- en achterkant" before "voor" and "achter". OrderByDescending
@@ -175,9 +189,10 @@ internal static class AnalysisResultEnglishLocalizer
         {
             // The match ignores case and is limited to whole words, so a short entry such as
             // "voor" is not replaced inside a longer word such as "voordat". The English side is
-            // inserted as written, whatever the case of the matched text. Entries that do not
-            // occur at all are skipped before any pattern is built.
-            if (!translated.Contains(dutch, StringComparison.OrdinalIgnoreCase))
+            // inserted as written, whatever the case of the matched text. Entries whose two sides
+            // are the same, and entries that do not occur at all, are skipped before any pattern
+            // is built, so the text keeps its own case there.
+            if (dutch == english || !translated.Contains(dutch, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
@@ -227,20 +242,6 @@ internal static class AnalysisResultEnglishLocalizer
             translated,
             @"\bSet (?<setting>.+?) of (?<current>[-\d.,]+)(?<unit> ?(?:mm|Nm|%|clicks|degrees))? naar (?<target>[-\d.,]+)(?<targetUnit> ?(?:mm|Nm|%|clicks|degrees))",
             "Set ${setting} from ${current}${unit} to ${target}${targetUnit}",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-
-        // This maps a lap number to "lap N". Because of IgnoreCase, capitalised forms are matched
-        // here too, so the next replacement only affects text this one did not reach.
-        translated = Regex.Replace(
-            translated,
-            @"\bronde\s+(\d+)\b",
-            "lap $1",
-            RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-
-        translated = Regex.Replace(
-            translated,
-            @"\bRonde\s+(\d+)",
-            "Lap $1",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         // A comma between two digits becomes a decimal point, so "1,5" becomes "1.5". This also
@@ -306,7 +307,7 @@ internal static class AnalysisResultEnglishLocalizer
         // early and the sentence will not match. The captured text stays in Dutch at this point;
         // the word list translates it afterwards. The analysis breaks this text into lines (before
         // "Als dat" and between the next steps), so the captures run across line breaks and the
-        // gap keeps the break. With one step only, the list after "test daarna:" is empty.
+        // gap keeps the break. A single step has no second sentence; the word list translates it.
         translated = Regex.Replace(
             translated,
             @"Probeer eerst: (?<first>.+?)\.(?<gap>\s+)Als dat niet genoeg is, test daarna: (?<next>.*?)\.",
@@ -319,12 +320,12 @@ internal static class AnalysisResultEnglishLocalizer
     /// <summary>
     /// This is the Dutch-to-English phrase list used after the sentence patterns. The order here
     /// does not decide priority, because TranslateText sorts the entries by Dutch length. Entries
-    /// whose two sides are identical still take part. Because the match ignores case, they
-    /// overwrite whatever capitalisation the text had with the casing written here.
+    /// whose two sides are identical are skipped, so they leave the text's own capitalisation.
     /// </summary>
     private static readonly (string Dutch, string English)[] Replacements =
     [
         ("Geen advies", "No advice"),
+        ("Probeer eerst:", "Try first:"),
         ("Geen betrouwbaar advies: alleen warm-up/outlap", "No reliable advice: warm-up/outlap only"),
         ("Geen setupanalyse uitgevoerd", "No setup analysis performed"),
         ("Geen analyse: alleen warm-up/outlap.", "No analysis: warm-up/outlap only."),

@@ -284,7 +284,12 @@ public sealed class CarSetupSemanticsService
             if (parsed is not null)
             {
                 ApplyBuiltInCorrections(parsed);
-                TryWriteUserDatabase(json);
+                // A user file that could not be read is left as it is, so its entries are not lost.
+                if (!File.Exists(UserDatabasePath))
+                {
+                    TryWriteUserDatabase(json);
+                }
+
                 _database = parsed;
                 return _database;
             }
@@ -351,7 +356,7 @@ public sealed class CarSetupSemanticsService
 
         return database.Cars.FirstOrDefault(car =>
             Normalize(car.CarPath) == normalizedCar ||
-            car.Aliases.Any(alias => Normalize(alias) == normalizedCar || normalizedCar.Contains(Normalize(alias), StringComparison.OrdinalIgnoreCase)));
+            car.Aliases.Any(alias => Normalize(alias) == normalizedCar || (Normalize(alias).Length > 0 && normalizedCar.Contains(Normalize(alias), StringComparison.OrdinalIgnoreCase))));
     }
 
     private static string Normalize(string? value) =>

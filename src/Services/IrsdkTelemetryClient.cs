@@ -24,10 +24,10 @@ public sealed class IrsdkTelemetryClient : IDisposable
         _accessor = _memoryMap.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
         _header = ReadHeader();
         // Stops at this point when the status bit is clear, so the variable table is not loaded;
-        // the view stays open and later calls return true from the early check without reloading
-        // the variables.
+        // the view is released so that a later call opens it again and loads the variables.
         if ((_header.Status & ConnectedStatus) == 0)
         {
+            Dispose();
             return false;
         }
 

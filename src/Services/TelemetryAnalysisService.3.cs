@@ -83,11 +83,12 @@ public sealed partial class TelemetryAnalysisService
         if (intent.Setup.FrontArbDiameterMm is { } frontArbDiameterMm &&
             !IsFormulaVeeFrontArbAtMaximum(frontArbDiameterMm))
         {
-            // For example, 19.05 mm becomes about 19.6 mm, rounded to a tenth. The text shows the
-            // current value with two decimals and the target with one.
-            var newFrontArbDiameter = RoundToTenth(frontArbDiameterMm + 0.5);
+            // For example, 19.05 mm becomes about 19.6 mm, rounded to a tenth. A Formula Vee target
+            // stops at its 19.05 mm maximum. The text shows the current value with two decimals and
+            // the target with one, or two when the maximum needs them.
+            var newFrontArbDiameter = Math.Min(IsFormulaVee(intent.Setup.CarPath) ? FormulaVeeMaxFrontArbDiameterMm : double.MaxValue, RoundToTenth(frontArbDiameterMm + 0.5));
             return BuildStartPoint(
-                $"Zet front ARB diameter van {frontArbDiameterMm:F2} mm naar ongeveer {newFrontArbDiameter:F1} mm",
+                $"Zet front ARB diameter van {frontArbDiameterMm:F2} mm naar ongeveer {newFrontArbDiameter:0.0#} mm",
                 "Coast/mid-corner correcties wijzen vaak op te veel front bite of een achteras die niet rustig genoeg blijft. Een stijvere front ARB tempert de rotatie.",
                 IsFormulaVee(intent.Setup.CarPath)
                     ? "Test dit op dezelfde bochten. Als de auto daarna te veel onderstuurt, draai terug en corrigeer met camber, toe-in of ride height binnen de Formula Vee opties."
@@ -118,9 +119,9 @@ public sealed partial class TelemetryAnalysisService
     {
         if (setup.FrontToeInMm is { } frontToeInMm)
         {
-            // Unlike the stability step, no toe-out threshold applies here, so a car already at
-            // 0.0 or above is told to go to 0.0.
-            var newFrontToeInMm = RoundToTenth(Math.Min(0d, frontToeInMm + 0.2));
+            // The stability step has already taken any toe-out below -0.05 mm, so the toe here is
+            // at -0.05 mm or above and moves 0.2 mm further towards toe-in.
+            var newFrontToeInMm = RoundToTenth(frontToeInMm + 0.2);
             return BuildStartPoint(
                 $"Zet front toe-in van {frontToeInMm:F1} mm naar {newFrontToeInMm:F1} mm",
                 "De Formula Vee front ARB staat al op de dikste stand, dus daar is geen extra stabiliteitsstap meer beschikbaar. Minder front toe-out tempert de eerste rotatie zonder diff, rear ARB of aero nodig te hebben.",

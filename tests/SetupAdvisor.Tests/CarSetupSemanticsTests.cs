@@ -9,6 +9,13 @@ public class CarSetupSemanticsTests
     [Fact]
     public void SavedDatabaseLoadsBackAndBuildStepTurnsClicksTheWayTheCarSays()
     {
+        // A user file with a syntax error is not replaced by the bundled database.
+        var userFile = new CarSetupSemanticsService().UserDatabasePath;
+        Directory.CreateDirectory(Path.GetDirectoryName(userFile)!);
+        File.WriteAllText(userFile, "{ \"cars\": [ ");
+        Assert.NotEmpty(new CarSetupSemanticsService().LoadEditableDatabase().Cars);
+        Assert.Equal("{ \"cars\": [ ", File.ReadAllText(userFile));
+
         new CarSetupSemanticsService().SaveDatabase(new CarSetupSemanticsDatabase
         {
             Version = 1,

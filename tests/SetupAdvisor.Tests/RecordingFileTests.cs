@@ -23,7 +23,8 @@ public class RecordingFileTests
         Assert.Equal((4u, "ligierjsp320", 60u), (recording.Header.Version, recording.Header.Car, recording.Header.SampleRateHz));
         Assert.Equal(900, recording.Samples.Count);
         var sample = recording.Samples[450];
-        Assert.Equal((450, 0.5f, 0.25f, 0.5f, 120f), (sample.Tick, sample.Throttle, sample.Brake, sample.LapDistPct, sample.AltitudeMeters));
+        // The driver-inputs marker makes those two slots the pedals, so they are not steer margin and resistance load too.
+        Assert.Equal((450, 0.5f, 0.25f, 0f, 0f, 0.5f, 120f), (sample.Tick, sample.Throttle, sample.Brake, sample.SteerMargin, sample.ResistanceLoad, sample.LapDistPct, sample.AltitudeMeters));
         var decoded = recording.Header.Setup;
         Assert.Equal((7.5, 52.25, 61.5, 54.5, -1.5, 0.75, -2.25), (decoded.RearWingDegrees, decoded.LeftFrontRideHeightMm, decoded.RightRearRideHeightMm,
             decoded.BrakeBiasPercent, decoded.FrontToeInMm, decoded.RearToeInMm, decoded.RightRearCamberDeg));

@@ -77,6 +77,11 @@ public class TelemetryAnalysisTests
         var withSymptom = Analyze(recording, symptom: SetupSymptomKey.MidCornerOversteer).SetupAdviceCards.Select(card => card.Title);
 
         Assert.Equal(["Ervaren: overstuur mid-corner"], withSymptom.Except(plain));
+
+        // A Formula Vee with its front ARB at the maximum and no toe-out: the toe goes further towards toe-in.
+        var formulaVee = new SetupSnapshot { CarPath = "formulavee", FrontArbDiameterMm = 19.05, FrontToeInMm = 0.0 };
+        Assert.StartsWith("Zet front toe-in van 0.0 mm naar 0.2 mm", Analyze(recording, symptom: SetupSymptomKey.MidCornerOversteer, setup: formulaVee)
+            .SetupAdviceCards.Single(card => card.Title == "Ervaren: overstuur mid-corner").Summary);
     }
 
     [Fact]
@@ -99,14 +104,14 @@ public class TelemetryAnalysisTests
         Assert.Empty(Baselines(0.02));
     }
 
-    private static AnalysisResult Analyze(RecordingData recording, bool applyWarmupFilter = true, SetupSymptomKey? symptom = null)
+    private static AnalysisResult Analyze(RecordingData recording, bool applyWarmupFilter = true, SetupSymptomKey? symptom = null, SetupSnapshot? setup = null)
     {
         return new TelemetryAnalysisService().Analyze(recording, new SetupTuningIntent
         {
             Goal = SetupGoal.Balanced,
             CornerSpeedFocus = CornerSpeedFocus.Both,
             Symptoms = symptom is { } key ? [new SetupSymptomSelection { Key = key, Severity = 3 }] : [],
-            Setup = recording.Header.Setup,
+            Setup = setup ?? recording.Header.Setup,
             LanguageCode = "nl"
         }, applyWarmupFilter);
     }
