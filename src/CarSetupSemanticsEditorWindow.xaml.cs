@@ -215,7 +215,7 @@ public partial class CarSetupSemanticsEditorWindow : System.Windows.Window, INot
         }
 
         var message = created
-            ? $"Auto {existing.CarPath} aangemaakt met {addedCount} setupvelden."
+            ? $"Auto {existing.CarPath} aangemaakt met {existing.Settings.Count} setupvelden."
             : addedCount == 0
                 ? $"Auto {existing.CarPath} stond al in de database. Er zijn geen nieuwe setupvelden gevonden."
                 : $"Auto {existing.CarPath} bijgewerkt met {addedCount} extra setupvelden.";

@@ -91,45 +91,55 @@ public sealed class AppUpdateService
 
         Directory.CreateDirectory(tempRoot);
 
-        using (var response = await _httpClient.GetAsync(release.PackageUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+        // A failed step removes the downloaded files again; after a good start the update script
+        // cleans up.
+        try
         {
-            response.EnsureSuccessStatusCode();
+            using (var response = await _httpClient.GetAsync(release.PackageUrl, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+            {
+                response.EnsureSuccessStatusCode();
 
-            await using var targetStream = File.Create(zipPath);
-            await using var sourceStream = await response.Content.ReadAsStreamAsync(cancellationToken);
-            await sourceStream.CopyToAsync(targetStream, cancellationToken);
+                await using var targetStream = File.Create(zipPath);
+                await using var sourceStream = await response.Content.ReadAsStreamAsync(cancellationToken);
+                await sourceStream.CopyToAsync(targetStream, cancellationToken);
+            }
+
+            ZipFile.ExtractToDirectory(zipPath, extractDirectory);
+
+            var sourceExecutablePath = Path.Combine(extractDirectory, "SetupAdvisor.exe");
+            if (!File.Exists(sourceExecutablePath))
+            {
+                throw new InvalidOperationException("Het updatepakket bevat SetupAdvisor.exe niet.");
+            }
+
+            var script = BuildUpdateScript(
+                Environment.ProcessId,
+                extractDirectory,
+                sourceExecutablePath,
+                installDirectory,
+                processPath,
+                zipPath);
+
+            await File.WriteAllTextAsync(scriptPath, script, Encoding.UTF8, cancellationToken);
+
+            var startInfo = new ProcessStartInfo
+            {
+                FileName = "powershell.exe",
+                Arguments = $"-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"{scriptPath}\"",
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                WorkingDirectory = installDirectory
+            };
+
+            if (Process.Start(startInfo) == null)
+            {
+                throw new InvalidOperationException("Kon het updateproces niet starten.");
+            }
         }
-
-        ZipFile.ExtractToDirectory(zipPath, extractDirectory);
-
-        var sourceExecutablePath = Path.Combine(extractDirectory, "SetupAdvisor.exe");
-        if (!File.Exists(sourceExecutablePath))
+        catch
         {
-            throw new InvalidOperationException("Het updatepakket bevat SetupAdvisor.exe niet.");
-        }
-
-        var script = BuildUpdateScript(
-            Environment.ProcessId,
-            extractDirectory,
-            sourceExecutablePath,
-            installDirectory,
-            processPath,
-            zipPath);
-
-        await File.WriteAllTextAsync(scriptPath, script, Encoding.UTF8, cancellationToken);
-
-        var startInfo = new ProcessStartInfo
-        {
-            FileName = "powershell.exe",
-            Arguments = $"-NoProfile -ExecutionPolicy Bypass -WindowStyle Hidden -File \"{scriptPath}\"",
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = installDirectory
-        };
-
-        if (Process.Start(startInfo) == null)
-        {
-            throw new InvalidOperationException("Kon het updateproces niet starten.");
+            Directory.Delete(tempRoot, recursive: true);
+            throw;
         }
     }
 

@@ -695,5 +695,6 @@ public sealed class IrsdkSetupService
         => name.Equals("UpdateCount", StringComparison.OrdinalIgnoreCase)
         || name.Equals("LastHotPressure", StringComparison.OrdinalIgnoreCase)
         || name.Equals("LastTempsOMI", StringComparison.OrdinalIgnoreCase)
+        || name.Equals("LastTempsIMO", StringComparison.OrdinalIgnoreCase)
         || name.Equals("TreadRemaining", StringComparison.OrdinalIgnoreCase);
 }

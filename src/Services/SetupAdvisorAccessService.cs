@@ -75,6 +75,6 @@ public sealed class SetupAdvisorAccessService
             throw new InvalidOperationException("API base URL is ongeldig.");
         }
 
-        return string.IsNullOrWhiteSpace(uri.AbsolutePath.Trim('/')) ? new Uri(new Uri(uri.GetLeftPart(UriPartial.Authority)), "/api").ToString().TrimEnd('/') : apiBaseUrl.TrimEnd('/');
+        return string.IsNullOrWhiteSpace(uri.AbsolutePath.Trim('/')) ? new Uri(new Uri(uri.GetLeftPart(UriPartial.Authority)), "/api").ToString().TrimEnd('/') : apiBaseUrl.Trim().TrimEnd('/');
     }
 }

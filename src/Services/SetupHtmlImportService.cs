@@ -202,9 +202,10 @@ public sealed class SetupHtmlImportService
     private static double? ReadDoubleAfterLabel(string html, string label)
     {
         // The number must come right after the label's colon and an opening U tag, with only
-        // whitespace in between. Only the first match is read. A decimal comma is accepted and
+        // whitespace in between. The label must not continue a longer word, so "ARB diameter" does
+        // not read "RARB diameter". Only the first match is read. A decimal comma is accepted and
         // turned into a point before invariant parsing, so "27,5" gives 27.5.
-        var match = Regex.Match(html, Regex.Escape(label) + @":\s*<U>\s*([+-]?\d+(?:[\.,]\d+)?)", MatchOptions);
+        var match = Regex.Match(html, @"(?<!\w)" + Regex.Escape(label) + @":\s*<U>\s*([+-]?\d+(?:[\.,]\d+)?)", MatchOptions);
         return match.Success && double.TryParse(match.Groups[1].Value.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
             ? value
             : null;

@@ -249,21 +249,20 @@ public static class SetupKnowledgeService
     private static string BuildFormulaVeeCoastWhy(SetupSnapshot setup)
     {
         // The 0.01 margin stops a value stored just under 19.05 from counting as "not yet maxed".
-        // Example: 18.00 mm gives a target of 18.5 mm. The target is not clamped, so 18.80 mm
-        // suggests 19.3 mm.
+        // Example: 18.00 mm gives a target of 18.5 mm. The target stops at the maximum, so 18.80 mm
+        // suggests 19.05 mm.
         if (setup.FrontArbDiameterMm is double arb && arb < FormulaVeeMaxFrontArbDiameterMm - 0.01)
         {
-            var target = Math.Round(arb + 0.5, 1, MidpointRounding.AwayFromZero);
-            return $"Voor Formula Vee: begin met front ARB diameter van {arb:F2} mm naar ongeveer {target:F1} mm. Als dat te veel onderstuur geeft, draai terug en werk daarna met camber, toe-in, shock setting of ride height. Diff preload, rear ARB en wing zijn hier geen geldige setupknoppen.";
+            var target = Math.Min(FormulaVeeMaxFrontArbDiameterMm, Math.Round(arb + 0.5, 1, MidpointRounding.AwayFromZero));
+            return $"Voor Formula Vee: begin met front ARB diameter van {arb:F2} mm naar ongeveer {target:0.0#} mm. Als dat te veel onderstuur geeft, draai terug en werk daarna met camber, toe-in, shock setting of ride height. Diff preload, rear ARB en wing zijn hier geen geldige setupknoppen.";
         }
 
-        // This branch is also reached when the ARB diameter is unknown, yet the text always says
-        // the ARB is at its thickest setting.
-        if (setup.FrontToeInMm is double toe)
+        // The ARB is known to be at its thickest setting here.
+        if (setup.FrontArbDiameterMm is double && setup.FrontToeInMm is double toe)
         {
-            // Moves toe by +0.2 mm but never past 0.0. Examples: -0.5 gives -0.3, -0.1 gives 0.0,
-            // and an existing +0.3 also gives 0.0.
-            var target = Math.Round(Math.Min(0.0, toe + 0.2), 1, MidpointRounding.AwayFromZero);
+            // Moves toe by +0.2 mm, and toe-out no further than 0.0. Examples: -0.5 gives -0.3,
+            // -0.1 gives 0.0, and an existing +0.3 gives 0.5.
+            var target = Math.Round(toe < -0.05 ? Math.Min(0.0, toe + 0.2) : toe + 0.2, 1, MidpointRounding.AwayFromZero);
             return $"Voor Formula Vee: front ARB staat al op de dikste stand, dus verhoog die niet verder. Zet front toe-in van {toe:F1} mm naar {target:F1} mm om front toe-out te verminderen. Daarna pas shock setting, ride height of rear spring rate testen.";
         }
 

@@ -355,15 +355,15 @@ public sealed partial class TelemetryAnalysisService
         var bestDistanceMicros = ulong.MaxValue;
         // Seeded from before the window so a neutral-to-gear transition at the window start can
         // still be compared with the last real gear.
-        var lastDrivenGear = ResolveLastDrivenGear(samples, firstIndex);
+        var lastDrivenGear = ResolveLastDrivenGear(samples, firstIndex - 1);
         for (var index = firstIndex; index <= lastIndex; index++)
         {
             var previous = samples[index - 1];
             var current = samples[index];
 
-            if (current.Gear > 0)
+            if (previous.Gear > 0)
             {
-                lastDrivenGear = current.Gear;
+                lastDrivenGear = previous.Gear;
             }
 
             if (!IsGearShiftMoment(previous, current, lastDrivenGear))
@@ -504,9 +504,9 @@ public sealed partial class TelemetryAnalysisService
     }
 
     /// <summary>
-    /// A shift is any shift-power signal, any change involving a positive gear, or leaving neutral
-    /// into a gear different from the last driven one. Leaving neutral into the same gear again is
-    /// not a shift.
+    /// A shift is any shift-power signal, any change involving a positive gear that does not leave
+    /// neutral, or leaving neutral into a gear different from the last driven one. Leaving neutral
+    /// into the same gear again is not a shift.
     /// </summary>
     private static bool IsGearShiftMoment(
         TelemetrySample previous,
@@ -519,6 +519,7 @@ public sealed partial class TelemetryAnalysisService
         }
 
         if (previous.Gear != current.Gear
+            && previous.Gear != 0
             && (previous.Gear > 0 || current.Gear > 0))
         {
             return true;

@@ -81,7 +81,7 @@ public sealed partial class TelemetryAnalysisService
                 // A non-correction sample only closes the open event once more than 0.5 s has
                 // passed since its last correction sample. Shorter gaps are bridged, so one slide
                 // with brief pauses stays a single event.
-                if (current is not null && sample.ElapsedMicros - current.LastSampleMicros > 500_000)
+                if (current is not null && (double)sample.ElapsedMicros - current.LastSampleMicros > 500_000)
                 {
                     var finished = current.Build();
                     if (finished is not null)
@@ -120,7 +120,7 @@ public sealed partial class TelemetryAnalysisService
             // A new event starts on the first correction, after a gap of more than 0.5 s, or on a
             // phase change. A slide that moves from braking into throttle therefore becomes two
             // events.
-            if (current is null || sample.ElapsedMicros - current.LastSampleMicros > 500_000 || current.Phase != phase)
+            if (current is null || (double)sample.ElapsedMicros - current.LastSampleMicros > 500_000 || current.Phase != phase)
             {
                 var finished = current?.Build();
                 if (finished is not null)

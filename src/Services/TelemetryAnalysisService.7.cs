@@ -30,9 +30,10 @@ public sealed partial class TelemetryAnalysisService
 
 		if (details.Count == 0)
 			return "Probeer eerst meer rear grip onder gas: minder diff preload, minder on-throttle locking, minder rear drive split, zachtere rear ARB of iets zachtere rear LS compression. Gebruik TC alleen als snelle check, en alleen met bekende richting voor deze auto.";
-		// The first detail is the primary advice; with only one detail the second sentence ends
-		// with an empty list.
-		return $"Probeer eerst: {details[0]}. Als dat niet genoeg is, test daarna: {string.Join("; ", details.Skip(1))}.";
+		// The first detail is the primary advice; with only one detail there is no second sentence.
+		return details.Count == 1
+			? $"Probeer eerst: {details[0]}."
+			: $"Probeer eerst: {details[0]}. Als dat niet genoeg is, test daarna: {string.Join("; ", details.Skip(1))}.";
 	}
 
 	private static double RoundToTenth(double value)

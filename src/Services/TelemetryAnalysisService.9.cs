@@ -470,12 +470,14 @@ public sealed partial class TelemetryAnalysisService
     private static double? AverageSetupEntryValue(SetupSnapshot setup, params string[] keys)
     {
         List<double> values = [];
+        List<SetupSnapshotEntry> used = [];
         foreach (var key in keys)
         {
             var wanted = NormalizeSetupText(key);
             // Matches on the exact key, or on normalised text contained either way round. A loose
-            // match can pick up an entry that is not the one meant.
-            var entry = setup.Entries.FirstOrDefault(item =>
+            // match can pick up an entry that is not the one meant. An entry already read for an
+            // earlier key is not read again.
+            var entry = setup.Entries.Where(item => !used.Contains(item)).FirstOrDefault(item =>
             {
                 var haystack = NormalizeSetupText($"{item.Key} {item.DisplayName}");
                 return string.Equals(item.Key, key, StringComparison.OrdinalIgnoreCase)
@@ -488,6 +490,7 @@ public sealed partial class TelemetryAnalysisService
                 continue;
             }
 
+            used.Add(entry);
             var match = Regex.Match(
                 entry.ValueText.Replace(',', '.'),
                 @"[+-]?\d+(?:\.\d+)?",
