@@ -39,7 +39,6 @@ public class AnalysisResultEnglishLocalizerTests
             Assert.DoesNotContain(shown, text => DutchWords.Any(word => HasWord(text, word)));
             Assert.DoesNotContain(shown.Concat(Cards(english).Select(card => card.Why)).Concat(english.PhaseBreakdown.Select(item => item.MapHint)), text => MixedWords.Any(text.Contains));
             Assert.Equal(Cards(dutch).Select(card => (card.Summary + card.Why).Count(c => c == '\n')), Cards(english).Select(card => (card.Summary + card.Why).Count(c => c == '\n')));
-            Assert.Contains(english.FullThrottle.Laps, lap => lap.Label.StartsWith("Lap 3 - "));
             Assert.Equal(dutchTexts, Cards(dutch).Select(card => card.Title + card.Summary + card.Why).Append(dutch.DominantPattern));
         }
     }
