@@ -385,9 +385,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             ? IsStoreBuild ? T("StoreLicenseActive") : T("TwitchTrialActive")
             : IsStoreBuild ? T("StoreLicenseInitial") : T("TeamLicenseInitial");
         UpdateStatusSummary = IsStoreBuild ? T("StoreUpdates") : _pendingUpdate is not null ? T("UpdateAvailable") : T("NotChecked");
-        UpdateMessage = IsStoreBuild ? T("StoreUpdatesBody")
-            : _pendingUpdate is not null ? string.IsNullOrWhiteSpace(_pendingUpdate.Notes) ? Tf("UpdateReadyFormat", _pendingUpdate.Version) : _pendingUpdate.Notes
-            : T("UpdateInitial");
+        UpdateMessage = IsStoreBuild ? T("StoreUpdatesBody") : _pendingUpdate is not null ? UpdateReadyMessage(_pendingUpdate) : T("UpdateInitial");
         RefreshSetupSymptomsText();
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SetupDirectionSummary)));
 
@@ -1729,9 +1727,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
             AvailableUpdateVersion = _pendingUpdate.Version;
             UpdateStatusSummary = T("UpdateAvailable");
-            UpdateMessage = string.IsNullOrWhiteSpace(_pendingUpdate.Notes)
-                ? Tf("UpdateReadyFormat", _pendingUpdate.Version)
-                : _pendingUpdate.Notes;
+            UpdateMessage = UpdateReadyMessage(_pendingUpdate);
 
             if (promptToInstall)
             {
@@ -1756,6 +1752,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             UpdateMessage = ex.Message;
         }
     }
+
+    private string UpdateReadyMessage(AppUpdateRelease update) =>
+        string.IsNullOrWhiteSpace(update.Notes) ? Tf("UpdateReadyFormat", update.Version) : update.Notes;
 
     private async Task InstallUpdateAsync()
     {

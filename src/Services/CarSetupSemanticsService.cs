@@ -356,7 +356,7 @@ public sealed class CarSetupSemanticsService
 
         return database.Cars.FirstOrDefault(car =>
             Normalize(car.CarPath) == normalizedCar ||
-            car.Aliases.Any(alias => Normalize(alias) == normalizedCar || (Normalize(alias).Length > 0 && normalizedCar.Contains(Normalize(alias), StringComparison.OrdinalIgnoreCase))));
+            car.Aliases.Select(Normalize).Any(alias => alias == normalizedCar || (alias.Length > 0 && normalizedCar.Contains(alias, StringComparison.OrdinalIgnoreCase))));
     }
 
     private static string Normalize(string? value) =>
