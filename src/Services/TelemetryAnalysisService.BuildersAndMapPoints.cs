@@ -1,75 +1,9 @@
-using System.Text;
 using SetupAdvisor.Models;
 
 namespace SetupAdvisor.Services;
 
 public sealed partial class TelemetryAnalysisService
 {
-    private readonly partial struct WarmTelemetrySelection : IEquatable<WarmTelemetrySelection>
-    {
-        public int IgnoredColdSampleCount
-        {
-            get => um;
-            init => um = value;
-        }
-
-        public override string ToString()
-        {
-            var builder = new StringBuilder();
-            builder.Append("WarmTelemetrySelection");
-            builder.Append(" { ");
-            if (PrintMembers(builder))
-            {
-                builder.Append(' ');
-            }
-
-            builder.Append('}');
-            return builder.ToString();
-        }
-
-        private bool PrintMembers(StringBuilder builder)
-        {
-            builder.Append("HasWarmupFilterData = ");
-            builder.Append(HasWarmupFilterData.ToString());
-            builder.Append(", WarmRecording = ");
-            builder.Append((object?)WarmRecording);
-            builder.Append(", IgnoredColdSampleCount = ");
-            builder.Append(IgnoredColdSampleCount.ToString());
-            return true;
-        }
-
-        public static bool operator !=(WarmTelemetrySelection left, WarmTelemetrySelection right) => !(left == right);
-
-        public static bool operator ==(WarmTelemetrySelection left, WarmTelemetrySelection right) => left.Equals(right);
-
-        public override int GetHashCode()
-        {
-            // The hash mixes the same three fields that Equals compares, so equal selections hash
-            // alike. A null recording contributes 0.
-            return (EqualityComparer<bool>.Default.GetHashCode(uk) * -1521134295
-                    + (ul is null ? 0 : EqualityComparer<RecordingData>.Default.GetHashCode(ul))) * -1521134295
-                   + EqualityComparer<int>.Default.GetHashCode(um);
-        }
-
-        public override bool Equals(object? obj) => obj is WarmTelemetrySelection other && Equals(other);
-
-        public bool Equals(WarmTelemetrySelection other)
-        {
-            // Equality is by value over the flag, the recording (through its default comparer) and
-            // the cold-sample count.
-            return EqualityComparer<bool>.Default.Equals(uk, other.uk) &&
-                   EqualityComparer<RecordingData?>.Default.Equals(ul, other.ul) &&
-                   EqualityComparer<int>.Default.Equals(um, other.um);
-        }
-
-        public void Deconstruct(out bool HasWarmupFilterData, out RecordingData? WarmRecording, out int IgnoredColdSampleCount)
-        {
-            HasWarmupFilterData = this.HasWarmupFilterData;
-            WarmRecording = this.WarmRecording;
-            IgnoredColdSampleCount = this.IgnoredColdSampleCount;
-        }
-    }
-
     /// <summary>
     /// Per-axle tyre temperatures across the tread, split into inner, middle and outer bands.
     /// </summary>
@@ -262,73 +196,5 @@ public sealed partial class TelemetryAnalysisService
 
     private readonly record struct MapProjectedPoint(double X, double Y, double LapPercent, ulong ElapsedMicros);
 
-    private readonly partial struct MapCanvasPoint : IEquatable<MapCanvasPoint>
-    {
-        /// <summary>
-        /// Parameter names match the properties, so the assignments need the this. qualifier.
-        /// </summary>
-        public MapCanvasPoint(double X, double Y, double LapPercent, ulong ElapsedMicros)
-        {
-            this.X = X;
-            this.Y = Y;
-            this.LapPercent = LapPercent;
-            this.ElapsedMicros = ElapsedMicros;
-        }
-
-        public double X { get; init; }
-        public double Y { get; init; }
-        public double LapPercent { get; init; }
-        public ulong ElapsedMicros { get; init; }
-
-        public override string ToString()
-        {
-            var builder = new StringBuilder();
-            builder.Append("MapCanvasPoint");
-            builder.Append(" { ");
-            if (PrintMembers(builder))
-            {
-                builder.Append(' ');
-            }
-
-            builder.Append('}');
-            return builder.ToString();
-        }
-
-        private bool PrintMembers(StringBuilder builder)
-        {
-            builder.Append("X = ");
-            builder.Append(X.ToString());
-            builder.Append(", Y = ");
-            builder.Append(Y.ToString());
-            builder.Append(", LapPercent = ");
-            builder.Append(LapPercent.ToString());
-            builder.Append(", ElapsedMicros = ");
-            builder.Append(ElapsedMicros.ToString());
-            return true;
-        }
-
-        public static bool operator !=(MapCanvasPoint left, MapCanvasPoint right) => !(left == right);
-
-        public static bool operator ==(MapCanvasPoint left, MapCanvasPoint right) => left.Equals(right);
-
-        public override int GetHashCode()
-        {
-            // The hash covers all four fields in the same order as the printed members, keeping it
-            // consistent with value equality.
-            return ((EqualityComparer<double>.Default.GetHashCode(X) * -1521134295
-                     + EqualityComparer<double>.Default.GetHashCode(Y)) * -1521134295
-                    + EqualityComparer<double>.Default.GetHashCode(LapPercent)) * -1521134295
-                   + EqualityComparer<ulong>.Default.GetHashCode(ElapsedMicros);
-        }
-
-        public override bool Equals(object? obj) => obj is MapCanvasPoint other && Equals(other);
-
-        public bool Equals(MapCanvasPoint other)
-        {
-            return EqualityComparer<double>.Default.Equals(X, other.X) &&
-                   EqualityComparer<double>.Default.Equals(Y, other.Y) &&
-                   EqualityComparer<double>.Default.Equals(LapPercent, other.LapPercent) &&
-                   EqualityComparer<ulong>.Default.Equals(ElapsedMicros, other.ElapsedMicros);
-        }
-    }
+    private readonly record struct MapCanvasPoint(double X, double Y, double LapPercent, ulong ElapsedMicros);
 }

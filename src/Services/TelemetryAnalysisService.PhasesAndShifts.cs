@@ -703,7 +703,7 @@ public sealed partial class TelemetryAnalysisService
         bool FrontBottomingSuspected,
         bool RearBottomingSuspected);
 
-    private readonly partial record struct TrackElevationContext(
+    private readonly record struct TrackElevationContext(
         bool HasData,
         TrackElevationKind Kind,
         double ApproachGrade,
