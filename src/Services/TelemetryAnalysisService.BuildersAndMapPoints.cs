@@ -42,7 +42,7 @@ public sealed partial class TelemetryAnalysisService
         public TelemetryPhase Phase { get; }
         public ulong StartedMicros { get; }
         public ulong LastSampleMicros { get; private set; }
-        public int Samples { get; private set; }
+        public int SampleCount { get; private set; }
         public double PeakSeverity { get; private set; }
         public double PeakSteeringRate { get; private set; }
         public double PeakOppositeLockDegrees { get; private set; }
@@ -75,7 +75,7 @@ public sealed partial class TelemetryAnalysisService
             TrackElevationContext elevationContext)
         {
             LastSampleMicros = sample.ElapsedMicros;
-            Samples++;
+            SampleCount++;
 
             // Steering rate is folded into the peak score at 0.12 per unit, so a sample with
             // severity 1.0 and rate 5.0 scores 1.6 and can outrank a higher-severity sample whose
@@ -155,7 +155,7 @@ public sealed partial class TelemetryAnalysisService
 
         public CorrectionEvent? Build()
         {
-            var count = Samples;
+            var count = SampleCount;
             // An event with no samples builds to null, which also prevents dividing by zero for
             // the average speed.
             return count == 0

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using SetupAdvisor.Models;
 
@@ -223,10 +222,9 @@ public sealed partial class TelemetryAnalysisService
     /// </summary>
     private static string BuildPowerLockingStep(SetupSnapshot setup, SetupEffectDirection desiredDirection)
     {
-        var currentRampAngle = setup.RearDiffDriveRampAngleDeg;
-        if (currentRampAngle is { } driveRampAngle)
+        if (setup.RearDiffDriveRampAngleDeg is { } driveRampAngle)
         {
-            var drampDirectionStep = BuildNumericSetupStep(
+            var driveRampStep = BuildNumericSetupStep(
                 setup,
                 "rearDiffDriveRampAngle",
                 driveRampAngle,
@@ -237,14 +235,13 @@ public sealed partial class TelemetryAnalysisService
                 90d,
                 0,
                 "deg");
-            if (!string.IsNullOrWhiteSpace(drampDirectionStep))
+            if (!string.IsNullOrWhiteSpace(driveRampStep))
             {
-                return drampDirectionStep;
+                return driveRampStep;
             }
         }
 
-        var currentClutchPlates = setup.RearDiffClutchPlates;
-        if (currentClutchPlates is { } clutchPlates)
+        if (setup.RearDiffClutchPlates is { } clutchPlates)
         {
             var clutchDirectionStep = CarSetupSemanticsService.Current.BuildStep(setup, "rearDiffClutchPlates", clutchPlates, desiredDirection, "rear diff clutch plates", 2, 0, 12);
             if (!string.IsNullOrWhiteSpace(clutchDirectionStep))
@@ -253,8 +250,7 @@ public sealed partial class TelemetryAnalysisService
             }
         }
 
-        var currentPreload = setup.DiffPreloadNm;
-        if (currentPreload is { } preload)
+        if (setup.DiffPreloadNm is { } preload)
         {
             var preloadDirectionStep = CarSetupSemanticsService.Current.BuildStep(setup, "diffPreload", preload, desiredDirection, "diff preload", 10, 0, 500);
             if (!string.IsNullOrWhiteSpace(preloadDirectionStep))
@@ -272,8 +268,7 @@ public sealed partial class TelemetryAnalysisService
     /// </summary>
     private static string BuildCoastLockingStep(SetupSnapshot setup, SetupEffectDirection desiredDirection)
     {
-        var currentCoastRampAngle = setup.RearDiffCoastRampAngleDeg;
-        if (currentCoastRampAngle is { } coastRampAngle)
+        if (setup.RearDiffCoastRampAngleDeg is { } coastRampAngle)
         {
             var rampAngleStep = BuildNumericSetupStep(
                 setup,
@@ -292,8 +287,7 @@ public sealed partial class TelemetryAnalysisService
             }
         }
 
-        var currentPreload = setup.DiffPreloadNm;
-        if (currentPreload is { } preload)
+        if (setup.DiffPreloadNm is { } preload)
         {
             var preloadDirectionStep = CarSetupSemanticsService.Current.BuildStep(setup, "diffPreload", preload, desiredDirection, "diff preload", 10, 0, 500);
             if (!string.IsNullOrWhiteSpace(preloadDirectionStep))
@@ -425,17 +419,16 @@ public sealed partial class TelemetryAnalysisService
             return new SuspensionRoughnessProfile(false, TrackRoughnessKind.Mixed, 0, 0, 0, "Laag");
         }
 
-        // The variable called median actually holds the 75th percentile, and p90 holds the 95th.
-        // The thresholds below are tuned to these percentiles.
-        var median = Percentile(scores, 0.75);
-        var p90 = Percentile(scores, 0.95);
+        // The thresholds below are tuned to the 75th and 95th percentiles.
+        var p75 = Percentile(scores, 0.75);
+        var p95 = Percentile(scores, 0.95);
         var highRatio = (double)scores.Count(value => value >= 0.85) / scores.Count;
         var extremeRatio = (double)scores.Count(value => value >= 1.15) / scores.Count;
         // A track is rough when it is rough overall (upper-quartile score at least 0.50, p95 at
         // least 1.15 and at least 16% of hits at 0.85 or more) or when it has sharp outliers (p95
         // at least 1.45 and at least 8% of hits at 1.15 or more).
-        var rough = (median >= 0.50 && p90 >= 1.15 && highRatio >= 0.16) || (p90 >= 1.45 && extremeRatio >= 0.08);
-        var smooth = median <= 0.18 && p90 <= 0.48 && highRatio <= 0.025;
+        var rough = (p75 >= 0.50 && p95 >= 1.15 && highRatio >= 0.16) || (p95 >= 1.45 && extremeRatio >= 0.08);
+        var smooth = p75 <= 0.18 && p95 <= 0.48 && highRatio <= 0.025;
         // Rough wins over smooth; anything that is neither counts as Mixed.
         var kind = rough
             ? TrackRoughnessKind.Rough
@@ -447,7 +440,7 @@ public sealed partial class TelemetryAnalysisService
         var confidence = scores.Count >= 240 && recording.Duration >= TimeSpan.FromSeconds(60)
             ? "Hoog"
             : "Middel";
-        return new SuspensionRoughnessProfile(true, kind, median, p90, highRatio, confidence);
+        return new SuspensionRoughnessProfile(true, kind, p75, p95, highRatio, confidence);
     }
 
     private static IReadOnlyList<DamperBaselineAdjustment> BuildDamperBaselineAdjustments(SetupSnapshot setup, bool roughTrack)
@@ -508,13 +501,13 @@ public sealed partial class TelemetryAnalysisService
         var target = RoundToStep(rawTarget, Math.Max(1, (int)Math.Round(semantic.Step, MidpointRounding.AwayFromZero)), min, max);
         // On a rough track only settings that are stiffer than the target are reported; otherwise
         // only settings that are softer than the target are reported.
-        var currentIsMoreDamped = roughTrack
+        var needsAdjustment = roughTrack
             ? CurrentIsMoreDampedThanTarget(currentValue, target, higherMeansMore)
             : CurrentIsLessDampedThanTarget(currentValue, target, higherMeansMore);
         var delta = Math.Abs(target - currentValue);
         // Small differences are ignored: the minimum is 4 clicks, or a tenth of the range if that
         // is larger. For range 50 that threshold is 5.
-        if (!currentIsMoreDamped || delta < Math.Max(4, range / 10))
+        if (!needsAdjustment || delta < Math.Max(4, range / 10))
         {
             return;
         }

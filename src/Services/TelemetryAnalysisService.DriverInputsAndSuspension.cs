@@ -2,9 +2,6 @@ using SetupAdvisor.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace SetupAdvisor.Services;
 
@@ -29,23 +26,23 @@ public sealed partial class TelemetryAnalysisService
 
         var snapCount = 0;
         var jerkThrottleCount = 0;
-        var hardBrakeCount = 0;
+        var abruptBrakeReleaseCount = 0;
         var trailBrakeCount = 0;
-        var lockupCount = 0;
-        var totalHardBrake = 0.0;
+        var entryOverspeedCount = 0;
+        var totalTrailBrake = 0.0;
         var totalSteer = 0.0;
         var snapPositions = new List<double>();
         var jerkPositions = new List<double>();
         var trailPositions = new List<double>();
-        var lockupPositions = new List<double>();
-        var spinPositions = new List<double>();
+        var entryOverspeedPositions = new List<double>();
+        var abruptBrakeReleasePositions = new List<double>();
         var wheelEvents = new List<WheelLockEvent>();
         var lastSnap = 0uL;
         var lastJerkThrottle = 0uL;
         var lastTrail = 0uL;
         var lastLockup = 0uL;
-        var lastSpin = 0uL;
-        var lastHardBrake = 0uL;
+        var lastEntryOverspeed = 0uL;
+        var lastAbruptBrakeRelease = 0uL;
         var lowPowerMomentumCar = IsLowPowerMomentumCar(recording.Header.Car);
 
         for (var i = 1; i < samples.Count; i++)
@@ -131,7 +128,7 @@ public sealed partial class TelemetryAnalysisService
                     trailBrakeCount++;
                     // These totals only add up trail-brake events. The averages later divide by
                     // trailBrakeCount and are 0 when there were none.
-                    totalHardBrake += current.Brake;
+                    totalTrailBrake += current.Brake;
                     totalSteer += steeringDeg;
                     if (current.LapDistPct is >= 0 and <= 1)
                     {
@@ -149,52 +146,51 @@ public sealed partial class TelemetryAnalysisService
                     lastLockup = current.ElapsedMicros;
                 }
 
-                // This event is counted in lockupCount and placed in lockupPositions. Its cooldown
-                // of 1.2 s is tracked separately from the per-wheel lockup cooldown above.
-                var angularMomentum = current.Brake < 0.12
+                // An entry overspeed correction has a cooldown of 1.2 s, tracked separately from the
+                // per-wheel lockup cooldown above.
+                var isEntryOverspeed = current.Brake < 0.12
                     && current.Throttle < 0.25
                     && current.LongitudinalAccel < -0.8f
                     && lateralG > 8.0
                     && Math.Abs(current.YawRate) > 0.25
                     && HasOppositeLockSpike(samples, i, recording.Header.SampleRateHz)
-                    && current.ElapsedMicros - lastSpin > 1_200_000;
-                if (angularMomentum)
+                    && current.ElapsedMicros - lastEntryOverspeed > 1_200_000;
+                if (isEntryOverspeed)
                 {
-                    lockupCount++;
+                    entryOverspeedCount++;
                     if (current.LapDistPct is >= 0 and <= 1)
                     {
-                        lockupPositions.Add(current.LapDistPct * 100.0);
+                        entryOverspeedPositions.Add(current.LapDistPct * 100.0);
                     }
-                    lastSpin = current.ElapsedMicros;
+                    lastEntryOverspeed = current.ElapsedMicros;
                 }
 
-                // A sudden brake release is counted in hardBrakeCount and placed in spinPositions.
-                // It needs more than 18% brake before the release, a drop of more than 8 points at
-                // over 2.4 per second, and a following opposite-lock spike. A suspension impact
-                // nearby suppresses it.
+                // A sudden brake release needs more than 18% brake before the release, a drop of more
+                // than 8 points at over 2.4 per second, and a following opposite-lock spike. A
+                // suspension impact nearby suppresses it.
                 var brakeDrop = previous.Brake - current.Brake;
                 var brakeReleaseRate = brakeDrop / dt;
                 if (previous.Brake > 0.18
                     && brakeDrop > 0.08
                     && brakeReleaseRate > 2.4
-                    && current.ElapsedMicros - lastHardBrake > 450_000
+                    && current.ElapsedMicros - lastAbruptBrakeRelease > 450_000
                     && !HasSuspensionImpactNear(samples, i, recording.Header.SampleRateHz)
                     && HasOppositeLockSpike(samples, i, recording.Header.SampleRateHz))
                 {
-                    hardBrakeCount++;
+                    abruptBrakeReleaseCount++;
                     if (current.LapDistPct is >= 0 and <= 1)
                     {
-                        spinPositions.Add(current.LapDistPct * 100.0);
+                        abruptBrakeReleasePositions.Add(current.LapDistPct * 100.0);
                     }
-                    lastHardBrake = current.ElapsedMicros;
+                    lastAbruptBrakeRelease = current.ElapsedMicros;
                 }
             }
         }
 
-        var avgBrake = trailBrakeCount == 0 ? 0 : totalHardBrake / trailBrakeCount;
+        var avgBrake = trailBrakeCount == 0 ? 0 : totalTrailBrake / trailBrakeCount;
         var avgSteer = trailBrakeCount == 0 ? 0 : totalSteer / trailBrakeCount;
 
-        return new DriverInputStats(true, snapCount, jerkThrottleCount, hardBrakeCount, trailBrakeCount, lockupCount, snapPositions, jerkPositions, avgBrake, avgSteer, trailPositions, lockupPositions, spinPositions, wheelEvents);
+        return new DriverInputStats(true, snapCount, jerkThrottleCount, abruptBrakeReleaseCount, trailBrakeCount, entryOverspeedCount, snapPositions, jerkPositions, avgBrake, avgSteer, trailPositions, entryOverspeedPositions, abruptBrakeReleasePositions, wheelEvents);
     }
 
     /// <summary>
@@ -208,7 +204,7 @@ public sealed partial class TelemetryAnalysisService
             return null;
         }
 
-        var wheelSpeeds = new[]
+        var slowestWheel = new[]
         {
             ("linksvoor", sample.LeftFrontWheelSpeed),
             ("rechtsvoor", sample.RightFrontWheelSpeed),
@@ -216,7 +212,7 @@ public sealed partial class TelemetryAnalysisService
             ("rechtsachter", sample.RightRearWheelSpeed)
         }.Where(item => !float.IsNaN(item.Item2)).OrderBy(item => Math.Abs(item.Item2)).FirstOrDefault();
 
-        if (string.IsNullOrEmpty(wheelSpeeds.Item1))
+        if (string.IsNullOrEmpty(slowestWheel.Item1))
         {
             return null;
         }
@@ -224,7 +220,7 @@ public sealed partial class TelemetryAnalysisService
         // At a car speed of 40 the limit is 6, so a wheel turning at 6 or less is reported as
         // locked.
         var speedThreshold = sample.Speed * 0.15f;
-        return Math.Abs(wheelSpeeds.Item2) <= speedThreshold ? wheelSpeeds.Item1 : null;
+        return Math.Abs(slowestWheel.Item2) <= speedThreshold ? slowestWheel.Item1 : null;
     }
 
     /// <summary>

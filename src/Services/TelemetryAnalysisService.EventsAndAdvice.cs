@@ -95,11 +95,8 @@ public sealed partial class TelemetryAnalysisService
                 continue;
             }
 
-            // The names look swapped, but the results are passed to the builder in the same
-            // positions. The power-on shift result decides GearShift, and the throttle-build
-            // result decides Accelerating.
             var recentPowerOnShift = FindPowerOnGearShiftNear(samples, index, recording.Header.SampleRateHz);
-            var recentGearShift = FindThrottleBuildNear(samples, index, recording.Header.SampleRateHz);
+            var recentThrottleBuild = FindThrottleBuildNear(samples, index, recording.Header.SampleRateHz);
             // Phase priority is suspension impact, then power-on shift, then throttle build, then
             // the general resolver. Reordering these changes which phase a sample is assigned to
             // whenever more than one applies.
@@ -107,7 +104,7 @@ public sealed partial class TelemetryAnalysisService
                 ? TelemetryPhase.SuspensionImpact
                 : recentPowerOnShift.HasValue
                     ? TelemetryPhase.GearShift
-                    : recentGearShift.HasValue
+                    : recentThrottleBuild.HasValue
                         ? TelemetryPhase.Accelerating
                         : ResolvePhase(previous, sample, deltaSeconds, recording.Header, latestThrottlePickupMicros, latestGearShiftMicros);
             // The suspension context is only computed for suspension-impact samples; other phases
@@ -131,7 +128,7 @@ public sealed partial class TelemetryAnalysisService
                 current = new CorrectionEventBuilder(phase, sample.ElapsedMicros);
             }
 
-            current.Add(sample, severity, steeringRateAbs, correctionToOppositeLock, cornerDirection, recentPowerOnShift, recentGearShift, suspensionContext, trackElevationContext);
+            current.Add(sample, severity, steeringRateAbs, correctionToOppositeLock, cornerDirection, recentPowerOnShift, recentThrottleBuild, suspensionContext, trackElevationContext);
         }
 
         // Flush the event still open at the end of the recording; without this the last slide
@@ -242,7 +239,7 @@ public sealed partial class TelemetryAnalysisService
         var biggestPhase = phaseBreakdown.OrderByDescending(item => item.Count).ThenByDescending(item => item.AverageSeverity).First();
         var usesSuspensionAdvice = CanUseSuspensionSetupAdvice(intent.Setup);
         // True only when curb/suspension is the largest phase and actually has events.
-        var hasOnlySuspensionKnowledge = biggestPhase.Label == "Curb / suspension" && biggestPhase.Count > 0;
+        var suspensionIsDominant = biggestPhase.Label == "Curb / suspension" && biggestPhase.Count > 0;
 
         AddIntentAdvice(cards, recording, intent);
         AddSymptomAdvice(cards, intent);
@@ -262,26 +259,26 @@ public sealed partial class TelemetryAnalysisService
         });
         // The curb scenario card is removed by exact title, so a change to that title in the
         // knowledge service silently breaks this filter.
-        if (hasOnlySuspensionKnowledge || !usesSuspensionAdvice)
+        if (suspensionIsDominant || !usesSuspensionAdvice)
         {
             knowledgeCards = knowledgeCards.Where(card => !string.Equals(card.Title, "Scenario: curb of bump destabiliseert de auto", StringComparison.Ordinal));
         }
 
         cards.AddRange(knowledgeCards);
 
-        var liveToolCard = BuildAlignmentTemperatureAdvice(recording, phaseBreakdown, intent);
-        if (liveToolCard is not null)
+        var alignmentTemperatureCard = BuildAlignmentTemperatureAdvice(recording, phaseBreakdown, intent);
+        if (alignmentTemperatureCard is not null)
         {
-            cards.Add(liveToolCard);
+            cards.Add(alignmentTemperatureCard);
         }
 
-        var pressureToolCard = BuildTirePressureTemperatureAdvice(intent.Setup);
-        if (pressureToolCard is not null)
+        var tirePressureCard = BuildTirePressureTemperatureAdvice(intent.Setup);
+        if (tirePressureCard is not null)
         {
-            cards.Add(pressureToolCard);
+            cards.Add(tirePressureCard);
         }
 
-        // The tool and knowledge cards are added before this check, so they still appear when no
+        // The temperature and knowledge cards are added before this check, so they still appear when no
         // correction events were found.
         if (events.Count == 0)
         {
@@ -384,9 +381,9 @@ public sealed partial class TelemetryAnalysisService
             return;
         }
 
-        // The threshold scales with session length but is at least 3. The rate WarmupLapsToIgnore
-        // per minute sets it; for example a 40-minute session at 0.1 gives 4.
-        var warmupLapThreshold = Math.Max(3, (int)Math.Ceiling(recording.Duration.TotalMinutes * WarmupLapsToIgnore));
+        // The threshold scales with session length at 1.5 events per minute, with a minimum of 3;
+        // for example a 4-minute session gives 6.
+        var patternEventThreshold = Math.Max(3, (int)Math.Ceiling(recording.Duration.TotalMinutes * 1.5));
 
         if (inputs.AggressiveSteeringEvents > 0)
         {
@@ -397,18 +394,18 @@ public sealed partial class TelemetryAnalysisService
                 Title = "Eerst oplossen: te agressieve stuurinput",
                 Summary = $"{inputs.AggressiveSteeringEvents} snelle stuurbewegingen werden kort gevolgd door een correctie.",
                 Why = "Bouw stuurhoek rustiger op en wacht met extra stuur tot de auto is geladen. Blijft de onrust daarna, kijk pas naar de setup." + locations,
-                Confidence = inputs.AggressiveSteeringEvents >= warmupLapThreshold ? "Middel" : "Richting",
+                Confidence = inputs.AggressiveSteeringEvents >= patternEventThreshold ? "Middel" : "Richting",
                 MapMarkerGroup = "driver-steering",
                 MapLapPercents = inputs.AggressiveSteeringLapPercents
             });
         }
 
-        if (inputs.ThrottleImbalanceEvents >= warmupLapThreshold)
+        if (inputs.ThrottleImbalanceEvents >= patternEventThreshold)
         {
             // Curb-led means at least 2 curb events and no fewer than exit events; in that case
             // the throttle card points at curbs and its confidence is capped at Middel.
             var stronglyCurbLed = suspensionImpact.Count >= 2 && suspensionImpact.Count >= accelerating.Count;
-            var confidence = !stronglyCurbLed && (inputs.ThrottleImbalanceEvents >= warmupLapThreshold * 2 || accelerating.Share >= 0.45) ? "Hoog" : "Middel";
+            var confidence = !stronglyCurbLed && (inputs.ThrottleImbalanceEvents >= patternEventThreshold * 2 || accelerating.Share >= 0.45) ? "Hoog" : "Middel";
             var locations = FormatLapLocations(inputs.ThrottleImbalanceLapPercents, recording.Header);
             cards.Add(new AdviceCard
             {
@@ -426,7 +423,7 @@ public sealed partial class TelemetryAnalysisService
         else if (inputs.ThrottleImbalanceEvents > 0)
         {
             var locations = FormatLapLocations(inputs.ThrottleImbalanceLapPercents, recording.Header);
-            // Below the warm-up lap threshold: don't warn about a pattern, but
+            // Below the pattern threshold: don't warn about a pattern, but
             // point the driver at these specific momentum spots so the details
             // are still available.
             cards.Add(new AdviceCard
@@ -466,10 +463,10 @@ public sealed partial class TelemetryAnalysisService
 
         // The brake-steer threshold is roughly one event per minute, with a minimum of 2; for
         // example 7.5 minutes gives 8.
-        var brakingSteeringLapThreshold = Math.Max(2, (int)Math.Ceiling(recording.Duration.TotalMinutes));
-        if (inputs.BrakingWhileTurningEvents >= brakingSteeringLapThreshold)
+        var brakeSteerEventThreshold = Math.Max(2, (int)Math.Ceiling(recording.Duration.TotalMinutes));
+        if (inputs.BrakingWhileTurningEvents >= brakeSteerEventThreshold)
         {
-            var confidence = inputs.BrakingWhileTurningEvents >= brakingSteeringLapThreshold * 2 || braking.Share >= 0.12 ? "Hoog" : "Middel";
+            var confidence = inputs.BrakingWhileTurningEvents >= brakeSteerEventThreshold * 2 || braking.Share >= 0.12 ? "Hoog" : "Middel";
             var locations = FormatLapLocations(inputs.BrakingWhileTurningLapPercents, recording.Header);
             cards.Add(new AdviceCard
             {
@@ -497,9 +494,9 @@ public sealed partial class TelemetryAnalysisService
             });
         }
 
-        if (inputs.AbruptBrakeReleaseEvents >= warmupLapThreshold)
+        if (inputs.AbruptBrakeReleaseEvents >= patternEventThreshold)
         {
-            var confidence = inputs.AbruptBrakeReleaseEvents >= warmupLapThreshold * 2 || braking.Share >= 0.45 ? "Hoog" : "Middel";
+            var confidence = inputs.AbruptBrakeReleaseEvents >= patternEventThreshold * 2 || braking.Share >= 0.45 ? "Hoog" : "Middel";
             cards.Add(new AdviceCard
             {
                 Priority = "Rijstijl",

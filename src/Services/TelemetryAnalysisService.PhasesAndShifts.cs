@@ -347,10 +347,10 @@ public sealed partial class TelemetryAnalysisService
 
         // The window is 1.2 s of samples with a floor of 8. For example, 60 Hz gives round(72) =
         // 72 samples on each side. A rate of 0 is treated as 1 Hz.
-        var lookbackWindowSamples = Math.Max(8, (int)Math.Round(Math.Max(1u, sampleRateHz) * 1.2));
+        var windowSamples = Math.Max(8, (int)Math.Round(Math.Max(1u, sampleRateHz) * 1.2));
         // Starts at index 1 or later because each step reads the previous sample.
-        var firstIndex = Math.Max(1, centerIndex - lookbackWindowSamples);
-        var lastIndex = Math.Min(samples.Count - 1, centerIndex + lookbackWindowSamples);
+        var firstIndex = Math.Max(1, centerIndex - windowSamples);
+        var lastIndex = Math.Min(samples.Count - 1, centerIndex + windowSamples);
         ulong? detectedElapsedMicros = null;
         var bestDistanceMicros = ulong.MaxValue;
         // Seeded from before the window so a neutral-to-gear transition at the window start can

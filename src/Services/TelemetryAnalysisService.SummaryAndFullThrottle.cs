@@ -147,10 +147,9 @@ public sealed partial class TelemetryAnalysisService
 		var overallShare = validSamples.Count(IsFullThrottleSample) / (double)Math.Max(1, validSamples.Count);
 		var trackType = ClassifyFullThrottleTrack(overallShare);
 
-		var summaryText = $"Volgas over deze analyse: {overallShare:P0}. Baantype: {trackType}.";
 		return new FullThrottleAnalysis
 		{
-			SummaryText = summaryText,
+			SummaryText = $"Volgas over deze analyse: {overallShare:P0}. Baantype: {trackType}.",
 			TrackType = trackType,
 			OverallShare = overallShare,
 			Laps = laps.Count > 0 ? laps : [new LapFullThrottleMetric { Label = "Sessie", IsFastest = false, FullThrottleText = overallShare.ToString("P0", CultureInfo.CurrentCulture), TrackType = trackType }]

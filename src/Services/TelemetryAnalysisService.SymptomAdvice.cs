@@ -146,10 +146,7 @@ public sealed partial class TelemetryAnalysisService
     {
         if (setup.FrontDownforcePercent is { } frontPercent && setup.FrontRideHeightAtSpeedMm is { } frontRh && setup.RearRideHeightAtSpeedMm is { } rearRh)
         {
-            double frontStep = 2.0;
-            double rearStep = 2.0;
-
-            return $"Verschuif aero balance naar voren: mik in de iRacing aero calculator op ongeveer {frontPercent + 0.5:F1}-{frontPercent + 1.0:F1}% front downforce. Begin met Front RH at speed {frontRh:F0} -> {RoundToTenth(Math.Max(0, frontRh - frontStep)):F0} mm of Rear RH at speed {rearRh:F0} -> {RoundToTenth(rearRh + rearStep):F0} mm, en check bottoming/tech inspection.";
+            return $"Verschuif aero balance naar voren: mik in de iRacing aero calculator op ongeveer {frontPercent + 0.5:F1}-{frontPercent + 1.0:F1}% front downforce. Begin met Front RH at speed {frontRh:F0} -> {RoundToTenth(Math.Max(0, frontRh - 2.0)):F0} mm of Rear RH at speed {rearRh:F0} -> {RoundToTenth(rearRh + 2.0):F0} mm, en check bottoming/tech inspection.";
         }
 
         if (setup.FrontRideHeightAtSpeedMm is { } frontOnlyRh)
@@ -206,16 +203,16 @@ public sealed partial class TelemetryAnalysisService
 
     private static string BuildCurbComplianceStep(SetupSnapshot setup)
     {
-        var bumpStep = BuildCurbDamperStepAdvice(setup, rearFocused: true);
-        if (!string.IsNullOrWhiteSpace(bumpStep))
+        var rearCurbStep = BuildCurbDamperStepAdvice(setup, rearFocused: true);
+        if (!string.IsNullOrWhiteSpace(rearCurbStep))
         {
-            return bumpStep;
+            return rearCurbStep;
         }
 
-        var reboundStep = BuildCurbDamperStepAdvice(setup, rearFocused: false);
-        if (!string.IsNullOrWhiteSpace(reboundStep))
+        var frontCurbStep = BuildCurbDamperStepAdvice(setup, rearFocused: false);
+        if (!string.IsNullOrWhiteSpace(frontCurbStep))
         {
-            return reboundStep;
+            return frontCurbStep;
         }
 
         return "Maak high-speed compression 1-2 clicks zachter aan de as die de curb raakt. Blijft de klap hard, geef bump rubber gap of ride height 1-2 mm extra marge.";
@@ -374,7 +371,7 @@ public sealed partial class TelemetryAnalysisService
 
         if (intent.Setup.RearWingDegrees is { } rearWing)
         {
-            var suggestedWing = RoundToTenth(Math.Max(0, rearWing - (intent.PrioritizeExitGrip ? 0.8 : WarmupLapsToIgnore)));
+            var suggestedWing = RoundToTenth(Math.Max(0, rearWing - (intent.PrioritizeExitGrip ? 0.8 : 1.5)));
             return $"De ride height lijkt al beperkt of niet uitgelezen. Zet dan als tweede stap rear wing van {rearWing:F1} degrees naar {suggestedWing:F1} degrees. Test daarna of high-speed entry/exit nog stabiel genoeg blijft.";
         }
 

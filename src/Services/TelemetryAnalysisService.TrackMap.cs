@@ -90,7 +90,7 @@ public sealed partial class TelemetryAnalysisService
 
         // Kies de ronde met de beste dekking (minstens 100 samples, 82% van de ronde en
         // 20 seconden). Zonder zo'n ronde gebruiken we alle geldige samples.
-        var completedLap = validSamples
+        var representativeLap = validSamples
             .Where(sample => sample.LapCompleted >= 0)
             .GroupBy(sample => sample.LapCompleted)
             .Select(group =>
@@ -113,7 +113,7 @@ public sealed partial class TelemetryAnalysisService
             .Select(item => item.Samples)
             .FirstOrDefault();
 
-        return BuildLapDistanceOrderedMapPoints(completedLap ?? validSamples);
+        return BuildLapDistanceOrderedMapPoints(representativeLap ?? validSamples);
     }
 
     private static List<MapSourcePoint> BuildLapDistanceOrderedMapPoints(IReadOnlyList<TelemetrySample> samples)

@@ -16,14 +16,14 @@ public sealed partial class TelemetryAnalysisService
         // are numbered R1, R2, ... across all cards, not per card.
         foreach (var card in drivingStyleCards.Where(card => card.MapLapPercents.Count > 0 && !string.IsNullOrWhiteSpace(card.MapMarkerGroup)))
         {
-            var points = card.MapLapPercents
+            var lapPercents = card.MapLapPercents
                 .Where(value => value is >= 0 and <= 100)
                 .Select(value => Math.Round(value / 2) * 2)
                 .GroupBy(value => value)
                 .Select(group => group.Average())
                 .Take(8);
 
-            foreach (var lapPercent in points)
+            foreach (var lapPercent in lapPercents)
             {
                 var nearest = canvasPoints
                     .OrderBy(point => Math.Abs(point.LapPercent - lapPercent))
@@ -32,13 +32,12 @@ public sealed partial class TelemetryAnalysisService
                 // earlier cards. This is why markers are added one at a time instead of in a
                 // batch.
                 var (offsetX, offsetY) = ResolveMarkerOffset(markers, nearest.X, nearest.Y);
-                var label = "R" + markerNumber.ToString(CultureInfo.InvariantCulture);
 
                 markers.Add(new TrackMapMarker
                 {
                     X = nearest.X - 9 + offsetX,
                     Y = nearest.Y - 9 + offsetY,
-                    Label = label,
+                    Label = "R" + markerNumber.ToString(CultureInfo.InvariantCulture),
                     Detail = $"{card.Title} rond {lapPercent:F0}% lap",
                     PhaseLabel = "Rijstijl",
                     MarkerKind = "Rijstijl",
@@ -122,11 +121,10 @@ public sealed partial class TelemetryAnalysisService
     private static MarkerAdvice BuildMarkerAdvice(CorrectionEvent item, int markerNumber, SetupTuningIntent intent)
     {
         var location = $"Punt {markerNumber} rond {item.LapPercent:F0}% lap";
-        var track = item.TrackElevation;
         // Elevation context takes priority over the phase-specific advice. Gear shifts are the
         // exception, because a shift explains the correction more directly than the road profile
         // does.
-        if (track.Kind != TrackElevationKind.None && item.Phase != TelemetryPhase.GearShift)
+        if (item.TrackElevation.Kind != TrackElevationKind.None && item.Phase != TelemetryPhase.GearShift)
         {
             return BuildTrackElevationMarkerAdvice(item, location, intent);
         }
@@ -165,7 +163,7 @@ public sealed partial class TelemetryAnalysisService
     {
         var track = item.TrackElevation;
         var compression = track.Kind == TrackElevationKind.Compression;
-        var base_ = compression ? "compressie in het baanprofiel" : "crest / licht worden";
+        var profileText = compression ? "compressie in het baanprofiel" : "crest / licht worden";
         // Vertical acceleration above 2 adds a confirming sentence. A null magnitude does not
         // match the pattern, so the sentence is left out.
         var impulse = track.VerticalAccelMagnitude is > 2
@@ -179,7 +177,7 @@ public sealed partial class TelemetryAnalysisService
             _ => ""
         };
 
-        var title = location + ": " + base_;
+        var title = location + ": " + profileText;
         var summary =
             $"De correctie valt samen met een hellingswisseling: aanloop {track.ApproachGrade:P0}, uitloop {track.DepartureGrade:P0}." +
             impulse +

@@ -1,7 +1,5 @@
 using System.IO;
 using SetupAdvisor.Models;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace SetupAdvisor.Services;
@@ -491,9 +489,9 @@ public sealed partial class TelemetryAnalysisService
         // compression control is offered.
         if (IsFormulaVee(intent.Setup.CarPath))
         {
-            var feederDamper = BuildCurbDamperStepAdvice(intent.Setup, rearFocused: false);
+            var curbDamperStep = BuildCurbDamperStepAdvice(intent.Setup, rearFocused: false);
             return BuildStartPoint(
-                string.IsNullOrWhiteSpace(feederDamper) ? "Test shock setting en ride height rond curbs" : feederDamper,
+                string.IsNullOrWhiteSpace(curbDamperStep) ? "Test shock setting en ride height rond curbs" : curbDamperStep,
                 "Dominante correcties vallen samen met curb/suspension impacts. Bij Formula Vee zijn shocks, ride height, camber/toe en rear spring rate de geldige knoppen; diff, TC, rear ARB en wing bestaan hier niet als oplossing.",
                 "Begin met minder agressieve shock setting of iets meer ride-height marge als de auto op de curb grip verliest of wegstuitert. Test exact dezelfde curb opnieuw.");
         }
