@@ -66,8 +66,8 @@ public partial class AdminAccessWindow : Window, INotifyPropertyChanged
 
     private void RemoveAdmin_Click(object sender, RoutedEventArgs e)
     {
-        // The ID that the message calls the main admin can never be removed through this window.
-        if (SelectedAdminId == 440903)
+        // The owner, whom the message calls the main admin, can never be removed through this window.
+        if (SelectedAdminId == AdminAccessService.OwnerIracingUserId)
         {
             MessageBox.Show(this, "De hoofdadmin kan niet verwijderd worden.", "SetupAdvisor", MessageBoxButton.OK, MessageBoxImage.Information);
             return;

@@ -207,7 +207,7 @@ public partial class CarSetupSemanticsEditorWindow : System.Windows.Window, INot
         }
 
         SelectedCar = existing;
-        var addedCount = AddSetupRowsFromSnapshot(existing, _currentSetup);
+        var addedOrUpdatedCount = AddSetupRowsFromSnapshot(existing, _currentSetup);
 
         if (!showMessage)
         {
@@ -216,9 +216,9 @@ public partial class CarSetupSemanticsEditorWindow : System.Windows.Window, INot
 
         var message = created
             ? $"Auto {existing.CarPath} aangemaakt met {existing.Settings.Count} setupvelden."
-            : addedCount == 0
+            : addedOrUpdatedCount == 0
                 ? $"Auto {existing.CarPath} stond al in de database. Er zijn geen nieuwe setupvelden gevonden."
-                : $"Auto {existing.CarPath} bijgewerkt met {addedCount} extra setupvelden.";
+                : $"Auto {existing.CarPath} bijgewerkt met {addedOrUpdatedCount} extra setupvelden.";
 
         MessageBox.Show(this, message + " Vul per setting in of hoger meer of minder effect betekent en klik daarna op Opslaan.", "SetupAdvisor", MessageBoxButton.OK, MessageBoxImage.Information);
     }
@@ -364,7 +364,7 @@ public partial class CarSetupSemanticsEditorWindow : System.Windows.Window, INot
 
     private static int AddSetupRowsFromSnapshot(CarSetupSemanticsEditorCar car, SetupSnapshot setup)
     {
-        var addedCount = 0;
+        var addedOrUpdatedCount = 0;
 
         // Entry-derived rows come first, so a key produced from the raw entries is added with its
         // inferred range before the template clone for the same key. The clone then only merges
@@ -377,17 +377,16 @@ public partial class CarSetupSemanticsEditorWindow : System.Windows.Window, INot
             if (existing is null)
             {
                 car.Settings.Add(row);
-                addedCount++;
+                addedOrUpdatedCount++;
             }
             else if (MergeObservedSetupRow(existing, row))
             {
-                // The count includes existing rows that merged in new data, not only newly added
-                // rows, so the message after import can say "extra" fields when none were new.
-                addedCount++;
+                // Existing rows that merged in new data count as well.
+                addedOrUpdatedCount++;
             }
         }
 
-        return addedCount;
+        return addedOrUpdatedCount;
     }
 
     private static bool MergeObservedSetupRow(CarSetupSemanticsEditorRow existing, CarSetupSemanticsEditorRow observed)

@@ -589,12 +589,12 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        var semanticsOwner = _liveSetup.CarPath
+        var currentCarPath = _liveSetup.CarPath
             ?? _loadedRecording?.Header.Setup.CarPath
             ?? _loadedRecording?.Header.Car;
         var currentSetup = _liveSetup.HasAnyValue ? _liveSetup : _loadedRecording?.Header.Setup;
         var window = new CarSetupSemanticsEditorWindow(
-            semanticsOwner,
+            currentCarPath,
             currentSetup,
             ApiBaseUrl,
             LicenseIracingUserId)
@@ -888,15 +888,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         RecordingTitle = result.RecordingTitle;
         RecordingSubtitle = result.RecordingSubtitle;
-        var shortEvents = result.CorrectionEvents;
-        CorrectionEventsText = shortEvents.ToString();
+        CorrectionEventsText = result.CorrectionEvents.ToString();
         EventRateText = SelectedLanguage.Code == "en"
             ? $"{result.EventRatePerMinute:F1} events per minute"
             : $"{result.EventRatePerMinute:F1} events per minuut";
         DominantPattern = result.DominantPattern;
         ConfidenceText = result.ConfidenceText;
-        var peakSeverity = result.PeakSeverity;
-        PeakSeverityText = peakSeverity.ToString("F1");
+        PeakSeverityText = result.PeakSeverity.ToString("F1");
         AverageSpeedText = Tf("AverageSpeedFormat", result.AverageSpeedKph);
         SummaryText = result.SummaryText;
         FullThrottleSummaryText = result.FullThrottle.SummaryText;
@@ -969,16 +967,16 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 ? TimeSpan.Zero
                 : completeLaps.Min(item => item.Duration);
 
-            foreach (var lapNumber in completeLaps)
+            foreach (var lap in completeLaps)
             {
                 var isFastest = fastestDuration > TimeSpan.Zero
-                    && lapNumber.Duration == fastestDuration;
+                    && lap.Duration == fastestDuration;
                 LapSelections.Add(new LapSelectionItem
                 {
-                    Label = isFastest ? lapNumber.Label + " - snelste" : lapNumber.Label,
-                    LapCompleted = lapNumber.LapCompleted,
+                    Label = isFastest ? lap.Label + " - snelste" : lap.Label,
+                    LapCompleted = lap.LapCompleted,
                     IsAllLaps = false,
-                    Duration = lapNumber.Duration
+                    Duration = lap.Duration
                 });
             }
 
@@ -1590,7 +1588,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             return;
         }
 
-        _accessService.OpenBrowser("https://www.twitch.tv/drasarix");
+        _accessService.OpenBrowser(SetupAdvisorAccessService.TwitchChannelUrl);
         StatusText = SelectedLanguage.Code == "en" ? "Twitch channel opened." : "Twitch kanaal geopend.";
     }
 
@@ -1860,13 +1858,13 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         RecordingData after,
         AnalysisResult afterAnalysis)
     {
-        var beforeLap = BuildRunComparisonMetrics(before);
-        var afterLap = BuildRunComparisonMetrics(after);
-        var lapDelta = afterLap.FastestLap?.TotalSeconds - beforeLap.FastestLap?.TotalSeconds ?? 0;
-        var topSpeedDelta = afterLap.MaxSpeedKph - beforeLap.MaxSpeedKph;
+        var beforeMetrics = BuildRunComparisonMetrics(before);
+        var afterMetrics = BuildRunComparisonMetrics(after);
+        var lapDelta = afterMetrics.FastestLap?.TotalSeconds - beforeMetrics.FastestLap?.TotalSeconds ?? 0;
+        var topSpeedDelta = afterMetrics.MaxSpeedKph - beforeMetrics.MaxSpeedKph;
         var eventRateDelta = afterAnalysis.EventRatePerMinute - beforeAnalysis.EventRatePerMinute;
 
-        var lapText = afterLap.FastestLap is null || beforeLap.FastestLap is null
+        var lapText = afterMetrics.FastestLap is null || beforeMetrics.FastestLap is null
             ? "Er is geen betrouwbare snelste ronde gevonden"
             : lapDelta <= -0.05
                 ? $"De snelste ronde werd {Math.Abs(lapDelta):F2}s sneller"
@@ -1881,7 +1879,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
                 : $"de stabiliteit bleef ongeveer gelijk ({beforeAnalysis.EventRatePerMinute:F1} -> {afterAnalysis.EventRatePerMinute:F1} correcties/min)";
 
         var speedText = Math.Abs(topSpeedDelta) < 1
-            ? $"topsnelheid bleef vrijwel gelijk rond {afterLap.MaxSpeedKph:F0} km/h"
+            ? $"topsnelheid bleef vrijwel gelijk rond {afterMetrics.MaxSpeedKph:F0} km/h"
             : topSpeedDelta > 0
                 ? $"topsnelheid ging {topSpeedDelta:F0} km/h omhoog"
                 : $"topsnelheid ging {Math.Abs(topSpeedDelta):F0} km/h omlaag";
@@ -1893,7 +1891,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
         {
             Priority = "Vergelijking",
             Title = "Vergelijking met vorige telemetry",
-            Summary = $"{lapText}: {FormatLap(beforeLap.FastestLap)} -> {FormatLap(afterLap.FastestLap)}. De auto werd {stabilityText.Replace("de auto werd ", "", StringComparison.OrdinalIgnoreCase)} en {speedText}.",
+            Summary = $"{lapText}: {FormatLap(beforeMetrics.FastestLap)} -> {FormatLap(afterMetrics.FastestLap)}. De auto werd {stabilityText.Replace("de auto werd ", "", StringComparison.OrdinalIgnoreCase)} en {speedText}.",
             Why = $"{setupChangeText} {verdict}",
             Confidence = "Richting"
         };
@@ -2215,8 +2213,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
     private void ApplyNativeTitleBarTheme()
     {
-        var helper = new WindowInteropHelper(this);
-        var hwnd = helper.Handle;
+        var hwnd = new WindowInteropHelper(this).Handle;
         if (hwnd == IntPtr.Zero)
         {
             return;

@@ -1,5 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using SetupAdvisor.Models;
 
 namespace SetupAdvisor;

@@ -72,7 +72,7 @@ public sealed class IbtTelemetryFileService
         var firstBufferOffset = header.VarBufs
             .Where(item => item.Offset > 0)
             .Select(item => (long)item.Offset)
-            .DefaultIfEmpty((long)(header.SessionInfoOffset + header.SessionInfoLen))
+            .DefaultIfEmpty(header.SessionInfoOffset + header.SessionInfoLen)
             .Max();
 
         // Falls back to the end of the session info when the offset points back into the fixed

@@ -23,10 +23,10 @@ public sealed class IrsdkSetupService
             using var map = MemoryMappedFile.OpenExisting(MemoryMapName, MemoryMappedFileRights.Read);
             using var accessor = map.CreateViewAccessor(0, 0, MemoryMappedFileAccess.Read);
 
-            // Bit 1 of the int at offset 4 is taken as the connection flag. When it is clear,
+            // The lowest bit of the status int at offset 4 is the connection flag. When it is clear,
             // nothing further is read.
-            var sessionFlags = accessor.ReadInt32(4);
-            if ((sessionFlags & ConnectedStatus) == 0)
+            var status = accessor.ReadInt32(4);
+            if ((status & ConnectedStatus) == 0)
             {
                 return LiveSetupReadResult.Failed("iRacing is niet verbonden met de SDK.");
             }
@@ -396,8 +396,8 @@ public sealed class IrsdkSetupService
             || normalized.Contains("leftrear", StringComparison.OrdinalIgnoreCase)
             || normalized.Contains("rightrear", StringComparison.OrdinalIgnoreCase)
             || normalized.Contains("rarb", StringComparison.OrdinalIgnoreCase);
-        var hasLeft = normalized.Contains("leftfront", StringComparison.OrdinalIgnoreCase);
-        var hasRight = normalized.Contains("rightfront", StringComparison.OrdinalIgnoreCase);
+        var hasLeftFront = normalized.Contains("leftfront", StringComparison.OrdinalIgnoreCase);
+        var hasRightFront = normalized.Contains("rightfront", StringComparison.OrdinalIgnoreCase);
         var hasLeftRear = normalized.Contains("leftrear", StringComparison.OrdinalIgnoreCase);
         var hasRightRear = normalized.Contains("rightrear", StringComparison.OrdinalIgnoreCase);
 
@@ -428,8 +428,8 @@ public sealed class IrsdkSetupService
         {
             // The corner-specific tests come first. A name with a corner therefore never collapses
             // to a plain front or rear identity.
-            return hasLeft ? "leftfrontrideheight"
-                : hasRight ? "rightfrontrideheight"
+            return hasLeftFront ? "leftfrontrideheight"
+                : hasRightFront ? "rightfrontrideheight"
                 : hasLeftRear ? "leftrearrideheight"
                 : hasRightRear ? "rightrearrideheight"
                 : hasFront ? "frontrideheight"
@@ -446,8 +446,8 @@ public sealed class IrsdkSetupService
 
         if (normalized.Contains("toein", StringComparison.OrdinalIgnoreCase))
         {
-            return hasLeft ? "leftfronttoein"
-                : hasRight ? "rightfronttoein"
+            return hasLeftFront ? "leftfronttoein"
+                : hasRightFront ? "rightfronttoein"
                 : hasLeftRear ? "leftreartoein"
                 : hasRightRear ? "rightreartoein"
                 : hasFront ? "fronttoein"
@@ -457,8 +457,8 @@ public sealed class IrsdkSetupService
 
         if (normalized.Contains("camber", StringComparison.OrdinalIgnoreCase))
         {
-            return hasLeft ? "leftfrontcamber"
-                : hasRight ? "rightfrontcamber"
+            return hasLeftFront ? "leftfrontcamber"
+                : hasRightFront ? "rightfrontcamber"
                 : hasLeftRear ? "leftrearcamber"
                 : hasRightRear ? "rightrearcamber"
                 : hasFront ? "frontcamber"

@@ -312,26 +312,26 @@ public sealed class IrsdkTelemetryClient : IDisposable
 
     private TireBandTemperatures ReadTireCarcassBands(int bufferOffset)
     {
-        var lfInner = ReadDouble(bufferOffset, "LFtempCL");
-        var lfMiddle = ReadDouble(bufferOffset, "LFtempCM");
-        var lfOuter = ReadDouble(bufferOffset, "LFtempCR");
-        var rfInner = ReadDouble(bufferOffset, "RFtempCL");
-        var rfMiddle = ReadDouble(bufferOffset, "RFtempCM");
-        var rfOuter = ReadDouble(bufferOffset, "RFtempCR");
-        var lrInner = ReadDouble(bufferOffset, "LRtempCL");
-        var lrMiddle = ReadDouble(bufferOffset, "LRtempCM");
-        var lrOuter = ReadDouble(bufferOffset, "LRtempCR");
-        var rrInner = ReadDouble(bufferOffset, "RRtempCL");
-        var rrMiddle = ReadDouble(bufferOffset, "RRtempCM");
-        var rrOuter = ReadDouble(bufferOffset, "RRtempCR");
+        var lfCl = ReadDouble(bufferOffset, "LFtempCL");
+        var lfCm = ReadDouble(bufferOffset, "LFtempCM");
+        var lfCr = ReadDouble(bufferOffset, "LFtempCR");
+        var rfCl = ReadDouble(bufferOffset, "RFtempCL");
+        var rfCm = ReadDouble(bufferOffset, "RFtempCM");
+        var rfCr = ReadDouble(bufferOffset, "RFtempCR");
+        var lrCl = ReadDouble(bufferOffset, "LRtempCL");
+        var lrCm = ReadDouble(bufferOffset, "LRtempCM");
+        var lrCr = ReadDouble(bufferOffset, "LRtempCR");
+        var rrCl = ReadDouble(bufferOffset, "RRtempCL");
+        var rrCm = ReadDouble(bufferOffset, "RRtempCM");
+        var rrCr = ReadDouble(bufferOffset, "RRtempCR");
         return new TireBandTemperatures(
-            AveragePositive(lfInner, lfMiddle, lfOuter, rfInner, rfMiddle, rfOuter, lrInner, lrMiddle, lrOuter, rrInner, rrMiddle, rrOuter),
-            AveragePositive(lfOuter, rfInner),
-            AveragePositive(lfMiddle, rfMiddle),
-            AveragePositive(lfInner, rfOuter),
-            AveragePositive(lrOuter, rrInner),
-            AveragePositive(lrMiddle, rrMiddle),
-            AveragePositive(lrInner, rrOuter));
+            AveragePositive(lfCl, lfCm, lfCr, rfCl, rfCm, rfCr, lrCl, lrCm, lrCr, rrCl, rrCm, rrCr),
+            AveragePositive(lfCr, rfCl),
+            AveragePositive(lfCm, rfCm),
+            AveragePositive(lfCl, rfCr),
+            AveragePositive(lrCr, rrCl),
+            AveragePositive(lrCm, rrCm),
+            AveragePositive(lrCl, rrCr));
     }
 
     /// <summary>
@@ -432,13 +432,13 @@ public sealed class IrsdkTelemetryClient : IDisposable
     /// </summary>
     private static string ReadFixedString(byte[] bytes)
     {
-        var zero = Array.IndexOf(bytes, (byte)0);
-        if (zero < 0)
+        var length = Array.IndexOf(bytes, (byte)0);
+        if (length < 0)
         {
-            zero = bytes.Length;
+            length = bytes.Length;
         }
 
-        return Encoding.ASCII.GetString(bytes, 0, zero);
+        return Encoding.ASCII.GetString(bytes, 0, length);
     }
 
     private readonly record struct IrsdkVarBuf(int TickCount, int BufOffset);

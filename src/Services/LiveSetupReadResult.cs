@@ -1,5 +1,3 @@
-#nullable enable
-
 using SetupAdvisor.Models;
 
 namespace SetupAdvisor.Services;

@@ -98,7 +98,7 @@ public sealed class SetupAdvisorRecordingService
         writer.Write(0);
         writer.Write(0);
         writer.Write(0);
-        writer.Write(RecordSize);
+        writer.Write(100);
         writer.Write(0f);
         writer.Write(0f);
         writer.Write(0f);
@@ -131,7 +131,7 @@ public sealed class SetupAdvisorRecordingService
         writer.Write(1f);
         writer.Write((byte)0);
         writer.Write((byte)0);
-        writer.Write((byte)(sample.AbsActive != false ? 1 : 0));
+        writer.Write((byte)(sample.AbsActive ? 1 : 0));
         writer.Write(sample.LapDistPct);
         writer.Write((byte)0);
         writer.Write(sample.AltitudeMeters);
